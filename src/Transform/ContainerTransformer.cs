@@ -1,0 +1,39 @@
+/*
+ * Runs a document through an ordered chain of transformers, each receiving the output of the one
+ * before. A DefaultTransformer is always first, and AddTransformer appends later steps, so they
+ * run in the order they are added.
+ */
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using MongoDB.Bson;
+
+namespace Fenbeno.Connectors.SelriTo.Transform
+{
+    public class ContainerTransformer: ITransformer
+    {
+        private readonly IList<ITransformer> list = new List<ITransformer>();
+
+        public ContainerTransformer()
+        {
+            list.Add(new DefaultTransformer());
+        }
+
+        public async Task<BsonDocument> Transform(BsonDocument token)
+        {
+            var res = token;
+
+            foreach (var tranformers in list)
+            {
+                res = await tranformers.Transform(res);
+            }
+
+            return res;
+        }
+
+        public void AddTransformer(ITransformer transformer)
+        {
+            list.Add(transformer);
+        }
+    }
+}

@@ -70,7 +70,7 @@ namespace Fenbeno.Connectors.SelriTo.Transform
                             token[newTableName] = jtoken;
                         return Task.FromResult(0);
                     }
-                }.ExecuteActionAsync(RestExecutionContext.Current?.MaxDocs ?? int.MaxValue);
+                }.ExecuteActionAsync(RestExecutionContext.Current?.MaxDocs ?? int.MaxValue, default);
             return token;
         }
         private string BuildTablePath(string tablePath, string fieldId, string linkedIdValue)

@@ -302,7 +302,7 @@ namespace Fenbeno.Connectors.SelriTo
                     }
                     else
                     {
-                        request.AddHeaders(actionConfig.Headers);
+                        RestSharpExtensionMethods.AddHeaders(request, actionConfig.Headers);
                     }
                     var pagingQueryParams = actionConfig.PagingConfig.QueryParameters;
                     if (pagingQueryParams != null)
@@ -377,7 +377,7 @@ namespace Fenbeno.Connectors.SelriTo
                 // sent to a host named by a response link.
                 if (IsSameOriginAsBase(target))
                 {
-                    request.AddHeaders(actionConfig.Headers);
+                    RestSharpExtensionMethods.AddHeaders(request, actionConfig.Headers);
                 }
                 if (logger.IsDebugEnabled)
                 {
@@ -402,7 +402,7 @@ namespace Fenbeno.Connectors.SelriTo
 
             RestRequest request = BuildRequest(client);
 
-            request.AddHeaders(actionConfig.Headers);
+            RestSharpExtensionMethods.AddHeaders(request, actionConfig.Headers);
             request.AddQueryParameters(actionConfig.QueryParameters, actionConfig.ArrayQueryParameters);
             request.AddPostParameters(actionConfig.PostParameters, actionConfig.ArrayPostParameters);
             if(actionConfig.Body != null)

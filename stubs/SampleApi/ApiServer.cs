@@ -151,7 +151,7 @@ namespace SampleApi
         static int Int(NameValueCollection q, string name, int def, int min)
         {
             var s = q[name];
-            if (s == null)
+            if (string.IsNullOrEmpty(s))
                 return def;
             if (!int.TryParse(s, out var v) || v < min)
                 throw new HttpError(400, "bad parameter " + name);

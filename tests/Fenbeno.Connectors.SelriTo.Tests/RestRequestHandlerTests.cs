@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MongoDB.Bson;
+using Xunit;
+
+namespace Fenbeno.Connectors.SelriTo.Tests
+{
+    public class RestRequestHandlerTests
+    {
+        [Fact]
+        public async Task NextUrlPagingFetchesEveryPageAndRetypes()
+        {
+            var config = TestEnvironment.NewContext();
+
+            var orders = await TestEnvironment.Fetch(config.Table("Orders"));
+
+            Assert.Equal(new[] { "A-100", "A-101", "A-102", "A-103", "A-104" }, orders.Select(o => o["order_id"].AsString));
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), orders[0]["placed_at"].ToUniversalTime());
+        }
+
+        [Fact]
+        public async Task KeepUrlPagingByBodyValueTransformsAndLinksEachRecord()
+        {
+            var config = TestEnvironment.NewContext();
+            await TestEnvironment.Login(config);
+
+            var users = await TestEnvironment.Fetch(config.Table("Users"));
+
+            Assert.Equal(Enumerable.Range(1, 7), users.Select(u => u["id"].AsInt32));
+            var ann = users[0];
+            Assert.Equal(new[] { "id", "name", "email", "created", "tags", "city", "roles" }, ann.Names);
+            Assert.Equal("Oslo", ann["city"].AsString);
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), ann["created"].ToUniversalTime());
+            Assert.Equal(new[] { "admin", "editor" }, ann["roles"].AsBsonArray.Select(r => r["role"].AsString));
+        }
+
+        [Fact]
+        public async Task KeepUrlPagingByStepExpressionKeepsIncludedFields()
+        {
+            var config = TestEnvironment.NewContext();
+            await TestEnvironment.Login(config);
+
+            var members = await TestEnvironment.Fetch(config.Table("Members"));
+
+            Assert.Equal(Enumerable.Range(1, 7), members.Select(m => m["id"].AsInt32));
+            Assert.Equal(new[] { "id", "name", "email" }, members[6].Names);
+        }
+
+        [Fact]
+        public async Task HandlerStopsAfterWholePagesAndContinuesOnTheNextCall()
+        {
+            var config = TestEnvironment.NewContext(new Dictionary<string, object> { { "accumulative", "1" } });
+            await TestEnvironment.Login(config);
+            var ids = new List<int>();
+            var handler = new RestRequestHandler(config.Table("Users"), false) { OnNewDocument = (name, doc) => { ids.Add(doc["id"].AsInt32); return Task.CompletedTask; } };
+
+            Assert.False(await handler.ExecuteActionAsync(2, CancellationToken.None));
+            Assert.Equal(new[] { 2, 3, 4 }, ids);
+            Assert.True(await handler.ExecuteActionAsync(2, CancellationToken.None));
+            Assert.Equal(new[] { 2, 3, 4, 5, 6, 7 }, ids);
+        }
+
+        [Fact]
+        public async Task DataPathPicksTheRecordsOfATopLevelArray()
+        {
+            var config = TestEnvironment.NewContext(new Dictionary<string, object> { { "AccessToken", "sample-access-token" } });
+
+            var products = await TestEnvironment.Fetch(config.Table("Products"));
+
+            Assert.Equal(4, products.Count);
+            Assert.Equal("S1", products[0]["sku"].AsString);
+        }
+
+        [Fact]
+        public async Task StatusFieldRefusesAPage()
+        {
+            var config = TestEnvironment.NewContext(new Dictionary<string, object> { { "Password", "wrong" } });
+
+            var error = await Assert.ThrowsAsync<Exception>(() => TestEnvironment.Login(config));
+
+            Assert.Equal("Invalid credentials", error.Message.Trim('"'));
+        }
+    }
+}

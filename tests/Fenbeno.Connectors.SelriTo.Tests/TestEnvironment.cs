@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using MongoDB.Bson;
+using Xunit;
+using Fenbeno.Connectors.SelriTo.Configuration;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Fenbeno.Connectors.SelriTo.Tests
+{
+    /// <summary>
+    /// Starts the sample API on the port the shipped config names, once for the whole run, and
+    /// installs execution contexts over the shipped config.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        private static readonly SampleApi.ApiServer api = StartApi();
+
+        public static string ConfigPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
+
+        private static SampleApi.ApiServer StartApi()
+        {
+            var server = new SampleApi.ApiServer(5080);
+            server.Start();
+            return server;
+        }
+
+        public static ConfigParser NewContext(Dictionary<string, object> parameters = null, string configPath = null)
+        {
+            GC.KeepAlive(api);
+            var config = new ConfigParser(configPath ?? ConfigPath);
+            RestExecutionContext.Current?.Dispose();
+            RestExecutionContext.Current = new RestExecutionContext(config, null, parameters ?? new Dictionary<string, object>());
+            return config;
+        }
+
+        public static ActionConfig Table(this ConfigParser config, string name) => config.RestConfig.Tables.Find(name);
+
+        private static ActionConfig Find(this IList<ActionConfig> tables, string name) => ((List<ActionConfig>)tables).Find(t => t.Name == name);
+
+        public static async Task<List<BsonDocument>> Fetch(ActionConfig action, int numOfDocs = 100)
+        {
+            var docs = new List<BsonDocument>();
+            var handler = new RestRequestHandler(action, false) { OnNewDocument = (name, doc) => { docs.Add(doc); return Task.CompletedTask; } };
+            await handler.ExecuteActionAsync(numOfDocs, CancellationToken.None);
+            return docs;
+        }
+
+        public static Task Login(ConfigParser config) => Fetch(config.RestConfig.Credentials.Auth);
+    }
+}

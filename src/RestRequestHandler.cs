@@ -341,7 +341,7 @@ namespace Fenbeno.Connectors.SelriTo
                     
                     if (actionConfig.Body != null)
                     {
-                        request.AddBody(actionConfig.Body);
+                        request.AddParameter("application/json", actionConfig.Body.ToString(Formatting.None), ParameterType.RequestBody);
                     }
                     if (logger.IsDebugEnabled)
                     {
@@ -407,7 +407,7 @@ namespace Fenbeno.Connectors.SelriTo
             request.AddPostParameters(actionConfig.PostParameters, actionConfig.ArrayPostParameters);
             if(actionConfig.Body != null)
             {
-                request.AddBody(actionConfig.Body);
+                request.AddParameter("application/json", actionConfig.Body.ToString(Formatting.None), ParameterType.RequestBody);
             }
             if (logger.IsDebugEnabled)
             {

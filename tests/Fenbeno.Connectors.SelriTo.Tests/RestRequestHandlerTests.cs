@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MongoDB.Bson;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Fenbeno.Connectors.SelriTo.Tests
@@ -82,6 +84,23 @@ namespace Fenbeno.Connectors.SelriTo.Tests
             var error = await Assert.ThrowsAsync<Exception>(() => TestEnvironment.Login(config));
 
             Assert.Equal("Invalid credentials", error.Message.Trim('"'));
+        }
+    
+        [Fact]
+        public async Task PostWithJsonBodyLogsInAndTheTokenReachesATable()
+        {
+            var json = JObject.Parse(File.ReadAllText(TestEnvironment.ConfigPath));
+            var auth = (JObject)json["Credentials"]["Auth"];
+            auth.Remove("PostParameters");
+            auth["Body"] = new JObject { ["username"] = "demo", ["password"] = "demo-pass" };
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, json.ToString());
+            var config = TestEnvironment.NewContext(null, path);
+
+            await TestEnvironment.Login(config);
+            var users = await TestEnvironment.Fetch(config.Table("Users"));
+
+            Assert.Equal(7, users.Count);
         }
     }
 }

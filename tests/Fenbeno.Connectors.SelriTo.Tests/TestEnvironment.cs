@@ -18,6 +18,7 @@ namespace Fenbeno.Connectors.SelriTo.Tests
     public static class TestEnvironment
     {
         private static readonly SampleApi.ApiServer api = StartApi();
+        private static readonly MongoStandIn.MongoServer mongo = StartMongo();
 
         public static string ConfigPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
 
@@ -28,9 +29,19 @@ namespace Fenbeno.Connectors.SelriTo.Tests
             return server;
         }
 
+        private static MongoStandIn.MongoServer StartMongo()
+        {
+            var server = new MongoStandIn.MongoServer(Settings.MongodbPort);
+            server.Start();
+            return server;
+        }
+
+        public static MongodbHelper Store => new MongodbHelper($"mongodb://localhost:{Settings.MongodbPort}", "SampleApi");
+
         public static ConfigParser NewContext(Dictionary<string, object> parameters = null, string configPath = null)
         {
             GC.KeepAlive(api);
+            GC.KeepAlive(mongo);
             var config = new ConfigParser(configPath ?? ConfigPath);
             RestExecutionContext.Current?.Dispose();
             RestExecutionContext.Current = new RestExecutionContext(config, null, parameters ?? new Dictionary<string, object>());

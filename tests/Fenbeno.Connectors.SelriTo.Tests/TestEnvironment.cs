@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MongoDB.Bson;
 using Xunit;
+using Fenbeno.Connectors.Base;
 using Fenbeno.Connectors.SelriTo.Configuration;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -46,6 +47,24 @@ namespace Fenbeno.Connectors.SelriTo.Tests
             RestExecutionContext.Current?.Dispose();
             RestExecutionContext.Current = new RestExecutionContext(config, null, parameters ?? new Dictionary<string, object>());
             return config;
+        }
+
+        public const string OAuth2Parameters = "{\"AccessToken\":\"sample-access-token\",\"clientid\":\"sample-client\",\"clientsecret\":\"sample-secret\"}";
+
+        public static ConnectionParameters Parameters(string json) =>
+            new ConnectionParameters { Parameters = { { "ParametersJson", json } } };
+
+        /// <summary>
+        /// A connector as the host opens it, over the shipped config and its store.
+        /// </summary>
+        public static RestConnector OpenConnector(string json = OAuth2Parameters)
+        {
+            GC.KeepAlive(api);
+            GC.KeepAlive(mongo);
+            OdbcMetaDataResolver.Register();
+            var connector = new RestConnector();
+            connector.OpenMetadata(Parameters(json));
+            return connector;
         }
 
         public static ActionConfig Table(this ConfigParser config, string name) => config.RestConfig.Tables.Find(name);

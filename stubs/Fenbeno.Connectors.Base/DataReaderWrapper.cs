@@ -54,18 +54,7 @@ namespace Fenbeno.Connectors.Base.Utils
             return count;
         }
 
-        public DataTable GetSchemaTable()
-        {
-            var table = new DataTable();
-            table.Columns.Add("ColumnName", typeof(string));
-            table.Columns.Add("ColumnOrdinal", typeof(int));
-            table.Columns.Add("DataType", typeof(Type));
-            for (var i = 0; i < FieldCount; i++)
-            {
-                table.Rows.Add(GetName(i), i, GetFieldType(i));
-            }
-            return table;
-        }
+        public DataTable GetSchemaTable() => throw new NotSupportedException();
 
         public bool GetBoolean(int i) => Convert.ToBoolean(GetValue(i));
         public byte GetByte(int i) => Convert.ToByte(GetValue(i));

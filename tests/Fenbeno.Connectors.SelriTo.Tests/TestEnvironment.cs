@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MongoDB.Bson;
@@ -67,9 +68,7 @@ namespace Fenbeno.Connectors.SelriTo.Tests
             return connector;
         }
 
-        public static ActionConfig Table(this ConfigParser config, string name) => config.RestConfig.Tables.Find(name);
-
-        private static ActionConfig Find(this IList<ActionConfig> tables, string name) => ((List<ActionConfig>)tables).Find(t => t.Name == name);
+        public static ActionConfig Table(this ConfigParser config, string name) => config.RestConfig.Tables.First(t => t.Name == name);
 
         public static async Task<List<BsonDocument>> Fetch(ActionConfig action, int numOfDocs = 100)
         {

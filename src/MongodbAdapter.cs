@@ -56,6 +56,12 @@ namespace Fenbeno.Connectors.SelriTo
             return handler.IsClosed || await handler.ExecuteActionAsync(numOfDocs, cancellation ?? CancellationToken.None);
         }
 
+        /// <summary>
+        /// True once the table's source is exhausted, or when the table has no handler to fetch
+        /// with.
+        /// </summary>
+        public bool IsExhausted(string table) => !handlers.TryGetValue(table, out var handler) || handler.IsClosed;
+
         public async Task FetchRestDataToMongoDb(int numOfDocs, CancellationToken? cancellation)
         {
             foreach (var table in config.RestConfig.Tables?.Where(t => t.Public) ?? Enumerable.Empty<ActionConfig>())

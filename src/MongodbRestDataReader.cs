@@ -15,7 +15,6 @@ namespace Fenbeno.Connectors.SelriTo
         private readonly string table;
         private readonly MongodbAdapter adapter;
         private IDataReader inner;
-        private bool exhausted;
 
         public MongodbRestDataReader(OdbcConnection connection, string sql, string table, MongodbAdapter adapter)
         {
@@ -30,13 +29,13 @@ namespace Fenbeno.Connectors.SelriTo
         {
             while (!inner.Read())
             {
-                if (exhausted)
+                if (adapter.IsExhausted(table))
                 {
                     return false;
                 }
                 inner.Dispose();
                 adapter.Helper.RemoveAll(table);
-                exhausted = adapter.FetchActionData(table, adapter.MaxDocs, null).Result;
+                adapter.FetchActionData(table, adapter.MaxDocs, null).Wait();
                 inner = Execute();
             }
             return true;

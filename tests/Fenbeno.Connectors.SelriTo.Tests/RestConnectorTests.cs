@@ -94,6 +94,13 @@ namespace Fenbeno.Connectors.SelriTo.Tests
 
                 Assert.Equal(Enumerable.Range(1, 7), rows.Select(r => Convert.ToInt32(r[1])));
                 Assert.Equal(new object[] { "Ann Lee", 1, null }, rows[0]);
+
+                var items = QueryOf("sku", "qty");
+                items.Schema = "Orders";
+                items.Table = "Orders_items";
+                connector.OpenQuery(TestEnvironment.Parameters(TestEnvironment.OAuth2Parameters), items);
+                Assert.Equal(new[] { "S1", "S2", "S3", "S4", "S2", "S1" }, ReadAll(connector).Select(r => r[0]));
+                Assert.Equal(5, TestEnvironment.Store.Count("Orders"));
             }
         }
 

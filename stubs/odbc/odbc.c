@@ -309,18 +309,15 @@ static int by_name(const void *a, const void *b)
     return strcmp(((const Tab *)a)->n, ((const Tab *)b)->n);
 }
 
-/* Rebuilds the table list of a MongoDB connection by sampling each collection. */
-static SQLRETURN catalog(H *s)
+/* Builds the table list of a MongoDB connection when it opens, by sampling each collection. */
+static SQLRETURN catalog(H *c)
 {
-    H *c = s->dbc;
     bson_error_t e;
     const bson_t *d;
-    if (!c->cl) return SQL_SUCCESS;
-    free_cat(c);
     mongoc_database_t *db = mongoc_client_get_database(c->cl, c->db);
     char **names = mongoc_database_get_collection_names_with_opts(db, NULL, &e);
     mongoc_database_destroy(db);
-    if (!names) return err(s, "HY000", "listCollections failed: %s", e.message);
+    if (!names) return err(c, "HY000", "listCollections failed: %s", e.message);
     for (char **n = names; *n; n++)
     {
         if (!strncmp(*n, "system.", 7)) continue;
@@ -491,7 +488,6 @@ static SQLRETURN run(H *s)
         ws(&p);
     } while (*p == ',' && p++);
     if (!kw(&p, "from") || !(tn = ident(&p)) || (ws(&p), *p && *p != ';')) goto syntax;
-    if ((rc = catalog(s))) goto done;
     Tab *tb = NULL;
     for (int i = 0; i < c->nt; i++)
         if (!strcasecmp(c->t[i].n, tn)) tb = &c->t[i];
@@ -623,6 +619,7 @@ SQLRETURN SQL_API SQLDriverConnectW(SQLHDBC hh, SQLHWND w, SQLWCHAR *in, SQLSMAL
         int ok = c->cl && mongoc_client_command_simple(c->cl, "admin", ping, NULL, NULL, &e);
         bson_destroy(ping);
         if (!ok) return free(cs), err(c, "08001", "cannot reach MongoDB: %s", c->cl ? e.message : "bad server");
+        if (catalog(c)) return free(cs), SQL_ERROR;
     }
     SQLRETURN rc = out ? put(out, cap * 2, cs, 1, &n) : SQL_SUCCESS;
     if (outl) *outl = n / 2;
@@ -726,11 +723,10 @@ static SQLRETURN meta(H *s, SQLWCHAR *tw, int tl, SQLWCHAR *xw, int xl, int cols
 {
     char *tp = u8(tw, tl), *xp = u8(xw, xl);
     const char *cn[18];
-    SQLRETURN rc = catalog(s);
     H *c = s->dbc;
     for (int i = 0; i < 18; i++) cn[i] = TC[i < 3 ? i : i + 2];
     rs_init(s, cols ? 18 : 5, cols ? cn : TC, cols ? TT + 1 : TT);
-    for (int i = 0; !rc && i < c->nt; i++)
+    for (int i = 0; i < c->nt; i++)
     {
         Tab *t = &c->t[i];
         if (tp && *tp && !like(tp, t->n)) continue;
@@ -753,8 +749,7 @@ static SQLRETURN meta(H *s, SQLWCHAR *tw, int tl, SQLWCHAR *xw, int xl, int cols
     }
     free(tp);
     free(xp);
-    if (rc) rs_free(&s->rs);
-    return rc;
+    return SQL_SUCCESS;
 }
 
 SQLRETURN SQL_API SQLTablesW(SQLHSTMT h, SQLWCHAR *c, SQLSMALLINT cl, SQLWCHAR *s, SQLSMALLINT sl, SQLWCHAR *t,

@@ -108,7 +108,7 @@ namespace Fenbeno.Connectors.SelriTo
 
         private string GetExecResult(string configPath, string path)
         {
-            if (path.StartsWith(RegExConstants.AllDocs))
+            if ((path + ".").StartsWith(RegExConstants.AllDocs + "."))
             {
                 var field = path.Substring(RegExConstants.AllDocs.Length);
                 return allDocs.TryGetValue(configPath, out var docs) ? string.Join(",", docs.Select(d => ToText(Walk(d, field)))) : string.Empty;

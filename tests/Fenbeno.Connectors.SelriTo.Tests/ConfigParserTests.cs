@@ -34,14 +34,14 @@ namespace Fenbeno.Connectors.SelriTo.Tests
             context.AddContentToContext("Tables.Users", BsonDocument.Parse("{ next_page: 2, data: [] }"));
             context.AddCurrentResultsToContext("Tables.Users", BsonDocument.Parse("{ a: [ { id: 1 }, { id: 5 } ] }")["a"]);
             var first = BsonDocument.Parse("{ id: 1, name: 'Ann' }");
-            var second = BsonDocument.Parse("{ id: 2, name: 'Bob' }");
+            var second = BsonDocument.Parse("{ id: 2, name: 'Bob', Allowed: 'yes' }");
             context.AddCurrentDocToContext("Tables.Users", first);
             context.AddCurrentDocToContext("Tables.Users", second);
             context.AddCurrentDocToContext("Tables.Users", second);
 
             Assert.Equal("2", config.RestConfig.Tables[0].PagingConfig.NextToken);
-            users.Path = "[@Tables.Users.@~1.id]|[@Tables.Users.@~Doc.name]|[@Tables.Users.@~Doc.All.id]|[@Tables.Users.@.missing]";
-            Assert.Equal("5|Bob|1,2|", users.Path);
+            users.Path = "[@Tables.Users.@~1.id]|[@Tables.Users.@~Doc.name]|[@Tables.Users.@~Doc.All.id]|[@Tables.Users.@.missing]|[@Tables.Users.@~Doc.Allowed]";
+            Assert.Equal("5|Bob|1,2||yes", users.Path);
         }
 
         [Fact]

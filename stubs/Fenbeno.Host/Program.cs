@@ -48,6 +48,7 @@ namespace Fenbeno.Host
             catch (Exception e)
             {
                 Console.Error.WriteLine("error: " + e.GetBaseException().Message.Replace(Environment.NewLine, " "));
+                Environment.Exit(1);
                 return 1;
             }
         }

@@ -8,7 +8,7 @@ namespace MongoStandIn
     {
         public static void Main(string[] args)
         {
-            var port = args.Length > 0 ? int.Parse(args[0]) : 27017;
+            var port = int.Parse(args[0]);
             new MongoServer(port).Start();
             Console.WriteLine("MongoDB stand-in on localhost:" + port);
             Thread.Sleep(Timeout.Infinite);

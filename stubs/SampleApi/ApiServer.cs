@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 
 namespace SampleApi
 {
-    public class ApiServer : IDisposable
+    public class ApiServer
     {
         class HttpError : Exception
         {
@@ -28,10 +28,10 @@ namespace SampleApi
         JArray users, orders, products, clients;
         JObject roles;
 
-        public ApiServer(int port, string dataFolder = null)
+        public ApiServer(int port)
         {
             this.port = port;
-            dir = dataFolder ?? Path.Combine(Path.GetDirectoryName(new Uri(typeof(ApiServer).Assembly.CodeBase).LocalPath), "data");
+            dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ApiServer).Assembly.CodeBase).LocalPath), "data");
         }
 
         public string BaseUrl => "http://localhost:" + port;
@@ -53,14 +53,6 @@ namespace SampleApi
             listener.Start();
             new Thread(Loop) { IsBackground = true }.Start();
         }
-
-        public void Stop()
-        {
-            listener?.Close();
-            listener = null;
-        }
-
-        public void Dispose() => Stop();
 
         void Loop()
         {
@@ -178,7 +170,7 @@ namespace SampleApi
             var token = "tok-" + Guid.NewGuid().ToString("N");
             lock (loginTokens)
                 loginTokens.Add(token);
-            return new JObject { ["success"] = "true", ["token"] = token, ["user"] = user };
+            return new JObject { ["success"] = "true", ["token"] = token };
         }
 
         JToken Users(NameValueCollection q)
@@ -192,9 +184,7 @@ namespace SampleApi
             var res = new JObject
             {
                 ["status"] = "true",
-                ["data"] = new JArray(rows.Skip(offset).Take(limit)),
-                ["page"] = page,
-                ["total_pages"] = (rows.Count + limit - 1) / limit
+                ["data"] = new JArray(rows.Skip(offset).Take(limit))
             };
             if (offset + limit < rows.Count)
                 res["next_page"] = page + 1;
@@ -217,13 +207,7 @@ namespace SampleApi
         JToken Token(HttpListenerRequest req)
         {
             var f = Form(Body(req));
-            string id = f["client_id"], secret = f["client_secret"], h = req.Headers["Authorization"] ?? "";
-            if (h.StartsWith("Basic "))
-            {
-                var p = Encoding.UTF8.GetString(Convert.FromBase64String(h.Substring(6))).Split(':');
-                id = Decode(p[0]);
-                secret = p.Length > 1 ? Decode(p[1]) : null;
-            }
+            string id = f["client_id"], secret = f["client_secret"];
             if (f["grant_type"] != "refresh_token")
                 throw new HttpError(400, "unsupported_grant_type");
             var refresh = f["refresh_token"];
@@ -232,7 +216,7 @@ namespace SampleApi
             var token = "at-" + Guid.NewGuid().ToString("N");
             lock (accessTokens)
                 accessTokens.Add(token);
-            return new JObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 3600, ["refresh_token"] = refresh };
+            return new JObject { ["access_token"] = token, ["expires_in"] = 3600, ["refresh_token"] = refresh };
         }
     }
 }

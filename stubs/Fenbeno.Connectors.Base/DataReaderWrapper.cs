@@ -26,23 +26,23 @@ namespace Fenbeno.Connectors.Base.Utils
         }
 
         public int FieldCount => columns.Count;
-        public bool IsClosed => inner?.IsClosed ?? true;
-        public int Depth => 0;
-        public int RecordsAffected => -1;
-        public object this[int i] => GetValue(i);
-        public object this[string name] => GetValue(GetOrdinal(name));
+        public bool IsClosed => throw new NotSupportedException();
+        public int Depth => throw new NotSupportedException();
+        public int RecordsAffected => throw new NotSupportedException();
+        public object this[int i] => throw new NotSupportedException();
+        public object this[string name] => throw new NotSupportedException();
 
         public bool Read() => inner != null && inner.Read();
-        public bool NextResult() => false;
-        public void Close() => inner?.Close();
+        public bool NextResult() => throw new NotSupportedException();
+        public void Close() => throw new NotSupportedException();
         public void Dispose() => inner?.Dispose();
 
         public string GetName(int i) => columns[i].ColumnName;
-        public int GetOrdinal(string name) => columns.ToList().FindIndex(c => c.ColumnName == name);
+        public int GetOrdinal(string name) => throw new NotSupportedException();
         public object GetValue(int i) => ordinals == null || ordinals[i] < 0 ? DBNull.Value : inner.GetValue(ordinals[i]);
-        public bool IsDBNull(int i) => GetValue(i) is DBNull;
-        public Type GetFieldType(int i) => ordinals == null || ordinals[i] < 0 ? typeof(object) : inner.GetFieldType(ordinals[i]);
-        public string GetDataTypeName(int i) => GetFieldType(i).Name;
+        public bool IsDBNull(int i) => throw new NotSupportedException();
+        public Type GetFieldType(int i) => throw new NotSupportedException();
+        public string GetDataTypeName(int i) => throw new NotSupportedException();
 
         public int GetValues(object[] values)
         {
@@ -56,18 +56,18 @@ namespace Fenbeno.Connectors.Base.Utils
 
         public DataTable GetSchemaTable() => throw new NotSupportedException();
 
-        public bool GetBoolean(int i) => Convert.ToBoolean(GetValue(i));
-        public byte GetByte(int i) => Convert.ToByte(GetValue(i));
-        public char GetChar(int i) => Convert.ToChar(GetValue(i));
-        public DateTime GetDateTime(int i) => Convert.ToDateTime(GetValue(i));
-        public decimal GetDecimal(int i) => Convert.ToDecimal(GetValue(i));
-        public double GetDouble(int i) => Convert.ToDouble(GetValue(i));
-        public float GetFloat(int i) => Convert.ToSingle(GetValue(i));
-        public Guid GetGuid(int i) => (Guid)GetValue(i);
-        public short GetInt16(int i) => Convert.ToInt16(GetValue(i));
-        public int GetInt32(int i) => Convert.ToInt32(GetValue(i));
-        public long GetInt64(int i) => Convert.ToInt64(GetValue(i));
-        public string GetString(int i) => Convert.ToString(GetValue(i));
+        public bool GetBoolean(int i) => throw new NotSupportedException();
+        public byte GetByte(int i) => throw new NotSupportedException();
+        public char GetChar(int i) => throw new NotSupportedException();
+        public DateTime GetDateTime(int i) => throw new NotSupportedException();
+        public decimal GetDecimal(int i) => throw new NotSupportedException();
+        public double GetDouble(int i) => throw new NotSupportedException();
+        public float GetFloat(int i) => throw new NotSupportedException();
+        public Guid GetGuid(int i) => throw new NotSupportedException();
+        public short GetInt16(int i) => throw new NotSupportedException();
+        public int GetInt32(int i) => throw new NotSupportedException();
+        public long GetInt64(int i) => throw new NotSupportedException();
+        public string GetString(int i) => throw new NotSupportedException();
         public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length) => throw new NotSupportedException();
         public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length) => throw new NotSupportedException();
         public IDataReader GetData(int i) => throw new NotSupportedException();

@@ -8,7 +8,6 @@ namespace Fenbeno.Connectors.Base
     public enum ComparisonOperator
     {
         Equal,
-        NotEqual,
         Greater,
         GreaterOrEqual,
         Less,

@@ -18,7 +18,6 @@ typedef struct { char *n, *coll, *fld; Col *c; int nc; } Tab;
 typedef struct { int nc, nr; char **nm, **v; short *ty; } RS;
 typedef struct H
 {
-    int kind;
     struct H *dbc;
     char st[6], msg[512];
     char **kv; int nkv;                 /* connection: key/value pairs, string first, FileDsn after */
@@ -101,19 +100,17 @@ static SQLWCHAR *u16(const char *s, long *n)
     return w;
 }
 
-/* Writes s into b (cap bytes) as UTF-16 (wide) or UTF-8, NUL-terminated; *len gets the full length in bytes. */
-static SQLRETURN put(void *b, long cap, const char *s, int wide, long *len)
+/* Writes s into b (cap bytes) as UTF-16, NUL-terminated; *len gets the full length in bytes. */
+static SQLRETURN put(void *b, long cap, const char *s, long *len)
 {
-    long n, u = wide ? 2 : 1;
-    SQLWCHAR *w = wide ? u16(s ? s : "", &n) : NULL;
-    const void *src = wide ? (void *)w : s ? s : "";
-    if (!wide) n = strlen(src);
-    *len = n * u;
-    long k = cap / u - 1 < n ? cap / u - 1 : n;
+    long n;
+    SQLWCHAR *w = u16(s ? s : "", &n);
+    *len = n * 2;
+    long k = cap / 2 - 1 < n ? cap / 2 - 1 : n;
     if (b && k >= 0)
     {
-        memcpy(b, src, k * u);
-        memset((char *)b + k * u, 0, u);
+        memcpy(b, w, k * 2);
+        memset((char *)b + k * 2, 0, 2);
     }
     free(w);
     return k < n ? SQL_SUCCESS_WITH_INFO : SQL_SUCCESS;
@@ -211,15 +208,6 @@ static int read_dsn(H *c, const char *f)
     return 0;
 }
 
-static int like(const char *p, const char *s)
-{
-    if (!*p) return !*s;
-    if (*p == '%') return like(p + 1, s) || (*s && like(p, s + 1));
-    if (*p == '\\' && p[1]) p++;
-    else if (*p == '_') return *s && like(p + 1, s + 1);
-    return *s && tolower((unsigned char)*p) == tolower((unsigned char)*s) && like(p + 1, s + 1);
-}
-
 static void free_cat(H *c)
 {
     for (int i = 0; i < c->nt; i++)
@@ -263,7 +251,6 @@ static short bson_ty(bson_iter_t *it)
     case BSON_TYPE_INT32: return SQL_INTEGER;
     case BSON_TYPE_INT64: return SQL_BIGINT;
     case BSON_TYPE_DOUBLE: return SQL_DOUBLE;
-    case BSON_TYPE_DECIMAL128: return SQL_DECIMAL;
     case BSON_TYPE_BOOL: return SQL_BIT;
     case BSON_TYPE_DATE_TIME: return SQL_TYPE_TIMESTAMP;
     case BSON_TYPE_NULL: case BSON_TYPE_UNDEFINED: return 0;
@@ -388,13 +375,6 @@ static char *cell(bson_iter_t *it, short t)
     case BSON_TYPE_UTF8: return strdup(bson_iter_utf8(it, NULL));
     case BSON_TYPE_BOOL: return strdup(bson_iter_bool(it) ? "true" : "false");
     case BSON_TYPE_OID: bson_oid_to_string(bson_iter_oid(it), b); return strdup(b);
-    case BSON_TYPE_DECIMAL128:
-    {
-        bson_decimal128_t v;
-        bson_iter_decimal128(it, &v);
-        bson_decimal128_to_string(&v, b);
-        return strdup(b);
-    }
     case BSON_TYPE_DATE_TIME:
     {
         int64_t ms = bson_iter_date_time(it);
@@ -536,7 +516,6 @@ done:
 SQLRETURN SQL_API SQLAllocHandle(SQLSMALLINT type, SQLHANDLE in, SQLHANDLE *out)
 {
     H *h = calloc(1, sizeof(H));
-    h->kind = type;
     h->dbc = in;
     *out = h;
     return SQL_SUCCESS;
@@ -567,26 +546,8 @@ SQLRETURN SQL_API SQLSetConnectAttrW(SQLHDBC h, SQLINTEGER a, SQLPOINTER v, SQLI
     return SQL_SUCCESS;
 }
 
-SQLRETURN SQL_API SQLGetConnectAttrW(SQLHDBC hh, SQLINTEGER a, SQLPOINTER v, SQLINTEGER cap, SQLINTEGER *len)
-{
-    H *h = hh;
-    long n = 4;
-    SQLRETURN rc = SQL_SUCCESS;
-    if (a == SQL_ATTR_CURRENT_CATALOG) rc = put(v, cap, h->db, 1, &n);
-    else if (v) *(SQLUINTEGER *)v = a == SQL_ATTR_AUTOCOMMIT;
-    if (len) *len = n;
-    return rc;
-}
-
 SQLRETURN SQL_API SQLSetStmtAttrW(SQLHSTMT h, SQLINTEGER a, SQLPOINTER v, SQLINTEGER l)
 {
-    return SQL_SUCCESS;
-}
-
-SQLRETURN SQL_API SQLGetStmtAttrW(SQLHSTMT h, SQLINTEGER a, SQLPOINTER v, SQLINTEGER cap, SQLINTEGER *len)
-{
-    if (v) *(SQLULEN *)v = 0;
-    if (len) *len = sizeof(SQLULEN);
     return SQL_SUCCESS;
 }
 
@@ -596,7 +557,6 @@ SQLRETURN SQL_API SQLDriverConnectW(SQLHDBC hh, SQLHWND w, SQLWCHAR *in, SQLSMAL
     H *c = hh;
     char *cs = u8(in, inl);
     const char *v;
-    long n = 0;
     bson_error_t e;
     c->st[0] = 0;
     parse_cs(c, cs);
@@ -621,10 +581,8 @@ SQLRETURN SQL_API SQLDriverConnectW(SQLHDBC hh, SQLHWND w, SQLWCHAR *in, SQLSMAL
         if (!ok) return free(cs), err(c, "08001", "cannot reach MongoDB: %s", c->cl ? e.message : "bad server");
         if (catalog(c)) return free(cs), SQL_ERROR;
     }
-    SQLRETURN rc = out ? put(out, cap * 2, cs, 1, &n) : SQL_SUCCESS;
-    if (outl) *outl = n / 2;
     free(cs);
-    return rc;
+    return SQL_SUCCESS;
 }
 
 SQLRETURN SQL_API SQLDisconnect(SQLHDBC hh)
@@ -636,81 +594,33 @@ SQLRETURN SQL_API SQLDisconnect(SQLHDBC hh)
     return SQL_SUCCESS;
 }
 
-SQLRETURN SQL_API SQLEndTran(SQLSMALLINT t, SQLHANDLE h, SQLSMALLINT k)
-{
-    return SQL_SUCCESS;
-}
-
 SQLRETURN SQL_API SQLGetInfoW(SQLHDBC hh, SQLUSMALLINT k, SQLPOINTER v, SQLSMALLINT cap, SQLSMALLINT *len)
 {
-    H *c = hh;
     const char *s = NULL;
-    long n = 0, x = 0;
+    long n = 0;
     switch (k)
     {
     case SQL_DRIVER_NAME: s = "libodbc.so.2"; break;
-    case SQL_DRIVER_VER: s = "01.00.0000"; break;
-    case SQL_DRIVER_ODBC_VER: case SQL_ODBC_VER: s = "03.80"; break;
-    case SQL_DBMS_NAME: s = c->cl ? "MongoDB" : "Local metadata"; break;
+    case SQL_DRIVER_ODBC_VER: s = "03.80"; break;
     case SQL_DBMS_VER: s = "03.80.0000"; break;
-    case SQL_DATABASE_NAME: s = c->db; break;
-    case SQL_SERVER_NAME: s = get(c, "Server") ? get(c, "Server") : ""; break;
-    case SQL_IDENTIFIER_QUOTE_CHAR: s = "["; break;
-    case SQL_CATALOG_NAME_SEPARATOR: s = "."; break;
-    case SQL_SEARCH_PATTERN_ESCAPE: s = "\\"; break;
-    case SQL_DATA_SOURCE_NAME: case SQL_USER_NAME: case SQL_KEYWORDS: case SQL_SCHEMA_TERM: s = ""; break;
-    case SQL_CATALOG_TERM: s = "database"; break;
-    case SQL_TABLE_TERM: s = "table"; break;
-    case SQL_GETDATA_EXTENSIONS: x = SQL_GD_ANY_COLUMN | SQL_GD_ANY_ORDER; break;
     }
-    if (s)
-    {
-        SQLRETURN rc = put(v, cap, s, 1, &n);
-        if (len) *len = n;
-        return rc;
-    }
-    if (v && cap == 2) *(SQLUSMALLINT *)v = x;
-    else if (v) *(SQLUINTEGER *)v = x;
-    if (len) *len = cap == 2 ? 2 : 4;
-    return SQL_SUCCESS;
+    SQLRETURN rc = put(v, cap, s, &n);
+    if (len) *len = n;
+    return rc;
 }
-
-static const short FN[] = {SQL_API_SQLALLOCHANDLE, SQL_API_SQLCLOSECURSOR, SQL_API_SQLCOLATTRIBUTE,
-    SQL_API_SQLCOLUMNS, SQL_API_SQLDISCONNECT, SQL_API_SQLDRIVERCONNECT, SQL_API_SQLENDTRAN, SQL_API_SQLEXECDIRECT,
-    SQL_API_SQLEXECUTE, SQL_API_SQLFETCH, SQL_API_SQLFREEHANDLE, SQL_API_SQLFREESTMT, SQL_API_SQLGETCONNECTATTR,
-    SQL_API_SQLGETDATA, SQL_API_SQLGETDIAGFIELD, SQL_API_SQLGETDIAGREC, SQL_API_SQLGETFUNCTIONS, SQL_API_SQLGETINFO,
-    SQL_API_SQLGETSTMTATTR, SQL_API_SQLMORERESULTS, SQL_API_SQLNUMRESULTCOLS, SQL_API_SQLPREPARE, SQL_API_SQLROWCOUNT,
-    SQL_API_SQLSETCONNECTATTR, SQL_API_SQLSETENVATTR, SQL_API_SQLSETSTMTATTR, SQL_API_SQLTABLES, SQL_API_SQLCANCEL};
 
 SQLRETURN SQL_API SQLGetFunctions(SQLHDBC h, SQLUSMALLINT f, SQLUSMALLINT *v)
 {
-    int all = f == SQL_API_ODBC3_ALL_FUNCTIONS, n = all ? SQL_API_ODBC3_ALL_FUNCTIONS_SIZE : 100;
-    if (f == SQL_API_ALL_FUNCTIONS || all) memset(v, 0, n * 2);
-    else *v = SQL_FALSE;
-    for (int i = 0; i < (int)(sizeof FN / sizeof *FN); i++)
-        if (all) v[FN[i] >> 4] |= 1 << (FN[i] & 15);
-        else if (f == SQL_API_ALL_FUNCTIONS && FN[i] < 100) v[FN[i]] = SQL_TRUE;
-        else if (f == FN[i]) *v = SQL_TRUE;
+    *v = f == SQL_API_SQLCOLUMNS || f == SQL_API_SQLTABLES;
     return SQL_SUCCESS;
 }
 
-SQLRETURN SQL_API SQLPrepareW(SQLHSTMT hh, SQLWCHAR *q, SQLINTEGER n)
+SQLRETURN SQL_API SQLExecDirectW(SQLHSTMT hh, SQLWCHAR *q, SQLINTEGER n)
 {
     H *s = hh;
     free(s->sql);
     s->sql = u8(q, n);
-    return SQL_SUCCESS;
-}
-
-SQLRETURN SQL_API SQLExecute(SQLHSTMT h)
-{
-    return run(h);
-}
-
-SQLRETURN SQL_API SQLExecDirectW(SQLHSTMT h, SQLWCHAR *q, SQLINTEGER n)
-{
-    SQLPrepareW(h, q, n);
-    return run(h);
+    return run(s);
 }
 
 static const char *TC[] = {"TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME", "TABLE_TYPE", "REMARKS", "COLUMN_NAME",
@@ -718,10 +628,9 @@ static const char *TC[] = {"TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME", "TABLE_TYPE
     "REMARKS", "COLUMN_DEF", "SQL_DATA_TYPE", "SQL_DATETIME_SUB", "CHAR_OCTET_LENGTH", "ORDINAL_POSITION", "IS_NULLABLE"};
 static const short TT[] = {12, 12, 12, 12, 12, 5, 12, 4, 4, 5, 5, 5, 12, 12, 5, 5, 4, 4, 12};
 
-/* SQLTables (cols == 0) or SQLColumns: table-name and column-name patterns, table type list. */
-static SQLRETURN meta(H *s, SQLWCHAR *tw, int tl, SQLWCHAR *xw, int xl, int cols)
+/* SQLTables (cols == 0) or SQLColumns, for every table. */
+static SQLRETURN meta(H *s, int cols)
 {
-    char *tp = u8(tw, tl), *xp = u8(xw, xl);
     const char *cn[18];
     H *c = s->dbc;
     for (int i = 0; i < 18; i++) cn[i] = TC[i < 3 ? i : i + 2];
@@ -729,15 +638,13 @@ static SQLRETURN meta(H *s, SQLWCHAR *tw, int tl, SQLWCHAR *xw, int xl, int cols
     for (int i = 0; i < c->nt; i++)
     {
         Tab *t = &c->t[i];
-        if (tp && *tp && !like(tp, t->n)) continue;
-        if (!cols && (!xp || !*xp || strcasestr(xp, "TABLE") || !strcmp(xp, "%")))
+        if (!cols)
         {
             char **v = rs_row(&s->rs);
             v[0] = strdup(c->db), v[2] = strdup(t->n), v[3] = strdup("TABLE");
         }
         for (int j = 0; cols && j < t->nc; j++)
         {
-            if (xp && *xp && !like(xp, t->c[j].n)) continue;
             int k = ty(t->c[j].t), num = t->c[j].t != SQL_VARCHAR && t->c[j].t != SQL_TYPE_TIMESTAMP;
             char **v = rs_row(&s->rs);
             v[0] = strdup(c->db), v[2] = strdup(t->n), v[3] = strdup(t->c[j].n);
@@ -747,21 +654,19 @@ static SQLRETURN meta(H *s, SQLWCHAR *tw, int tl, SQLWCHAR *xw, int xl, int cols
             v[15] = k == 5 ? fs("%d", TY[k].oct) : NULL, v[16] = fs("%d", j + 1), v[17] = strdup("YES");
         }
     }
-    free(tp);
-    free(xp);
     return SQL_SUCCESS;
 }
 
 SQLRETURN SQL_API SQLTablesW(SQLHSTMT h, SQLWCHAR *c, SQLSMALLINT cl, SQLWCHAR *s, SQLSMALLINT sl, SQLWCHAR *t,
                              SQLSMALLINT tl, SQLWCHAR *y, SQLSMALLINT yl)
 {
-    return ((H *)h)->st[0] = 0, meta(h, t, tl, y, yl, 0);
+    return ((H *)h)->st[0] = 0, meta(h, 0);
 }
 
 SQLRETURN SQL_API SQLColumnsW(SQLHSTMT h, SQLWCHAR *c, SQLSMALLINT cl, SQLWCHAR *s, SQLSMALLINT sl, SQLWCHAR *t,
                               SQLSMALLINT tl, SQLWCHAR *n, SQLSMALLINT nl)
 {
-    return ((H *)h)->st[0] = 0, meta(h, t, tl, n, nl, 1);
+    return ((H *)h)->st[0] = 0, meta(h, 1);
 }
 
 SQLRETURN SQL_API SQLNumResultCols(SQLHSTMT h, SQLSMALLINT *n)
@@ -783,29 +688,21 @@ SQLRETURN SQL_API SQLColAttributeW(SQLHSTMT hh, SQLUSMALLINT col, SQLUSMALLINT f
     const char *str = NULL;
     SQLLEN x = 0;
     long n = 0;
-    if (f == SQL_DESC_COUNT) return *nv = s->rs.nc, SQL_SUCCESS;
     if (col < 1 || col > s->rs.nc) return err(s, "07009", "invalid column %d", col);
     int k = ty(s->rs.ty[col - 1]);
     switch (f)
     {
-    case SQL_DESC_NAME: case SQL_COLUMN_NAME: case SQL_DESC_LABEL: case SQL_DESC_BASE_COLUMN_NAME:
-        str = s->rs.nm[col - 1]; break;
-    case SQL_DESC_TYPE_NAME: case SQL_DESC_LOCAL_TYPE_NAME: str = TY[k].n; break;
-    case SQL_DESC_BASE_TABLE_NAME: case SQL_DESC_TABLE_NAME: case SQL_DESC_SCHEMA_NAME: case SQL_DESC_CATALOG_NAME:
-        str = ""; break;
-    case SQL_DESC_CONCISE_TYPE: case SQL_DESC_TYPE: x = TY[k].t; break;
-    case SQL_DESC_OCTET_LENGTH: case SQL_DESC_LENGTH: case SQL_COLUMN_LENGTH: case SQL_DESC_DISPLAY_SIZE:
-        x = f == SQL_DESC_OCTET_LENGTH ? TY[k].oct : TY[k].size; break;
-    case SQL_COLUMN_PRECISION: case SQL_DESC_PRECISION: x = TY[k].size; break;
-    case SQL_COLUMN_SCALE: case SQL_DESC_SCALE: x = TY[k].dig; break;
+    case SQL_DESC_NAME: str = s->rs.nm[col - 1]; break;
+    case SQL_DESC_CONCISE_TYPE: x = TY[k].t; break;
+    case SQL_DESC_OCTET_LENGTH: x = TY[k].oct; break;
+    case SQL_COLUMN_PRECISION: x = TY[k].size; break;
+    case SQL_COLUMN_SCALE: x = TY[k].dig; break;
     case SQL_DESC_NULLABLE: x = SQL_NULLABLE; break;
-    case SQL_DESC_SEARCHABLE: x = SQL_PRED_SEARCHABLE; break;
-    case SQL_DESC_NUM_PREC_RADIX: x = TY[k].t == SQL_VARCHAR ? 0 : 10; break;
     case SQL_DESC_UNSIGNED: x = TY[k].t == SQL_VARCHAR || TY[k].t == SQL_TYPE_TIMESTAMP; break;
     }
     if (str)
     {
-        SQLRETURN rc = put(cv, cap, str, 1, &n);
+        SQLRETURN rc = put(cv, cap, str, &n);
         if (len) *len = n;
         return rc;
     }
@@ -834,40 +731,34 @@ SQLRETURN SQL_API SQLGetData(SQLHSTMT hh, SQLUSMALLINT col, SQLSMALLINT ct, SQLP
         if (ind) *ind = SQL_NULL_DATA;
         return SQL_SUCCESS;
     }
-    long n = 0, u = 1, len = 4;
+    long n = 0, len = 4;
     locale_t ol = uselocale(cloc);
     double dv = *x == 't' ? 1 : strtod(x, NULL);
     long long iv = *x == 't' ? 1 : strtoll(x, NULL, 10);
     uselocale(ol);
     switch (ct)
     {
-    case SQL_C_WCHAR: case SQL_C_CHAR: case SQL_C_BINARY:
+    case SQL_C_WCHAR:
     {
         if (s->gdone) return SQL_NO_DATA;
-        SQLWCHAR *w = ct == SQL_C_WCHAR ? u16(x, &n) : NULL;
-        const char *src = w ? (char *)w : x;
-        if (w) u = 2;
-        else n = strlen(x);
-        long rest = n - s->go, room = ct == SQL_C_BINARY ? cap : cap / u - 1, k = rest < room ? rest : room;
+        SQLWCHAR *w = u16(x, &n);
+        long rest = n - s->go, room = cap / 2 - 1, k = rest < room ? rest : room;
         if (k < 0) k = 0;
-        if (v && cap >= u) memcpy(v, src + s->go * u, k * u);
-        if (v && ct != SQL_C_BINARY && cap >= u) memset((char *)v + k * u, 0, u);
+        if (v && cap >= 2) memcpy(v, w + s->go, k * 2);
+        if (v && cap >= 2) memset((char *)v + k * 2, 0, 2);
         s->go += k;
         free(w);
-        if (ind) *ind = rest * u;
+        if (ind) *ind = rest * 2;
         if (k < rest) return strcpy(s->st, "01004"), strcpy(s->msg, "string data, right truncated"),
                       SQL_SUCCESS_WITH_INFO;
         s->gdone = 1;
         return SQL_SUCCESS;
     }
-    case SQL_C_SLONG: case SQL_C_LONG: case SQL_C_ULONG: *(int *)v = iv; break;
-    case SQL_C_SSHORT: case SQL_C_SHORT: case SQL_C_USHORT: *(short *)v = iv, len = 2; break;
-    case SQL_C_SBIGINT: case SQL_C_UBIGINT: *(long long *)v = iv, len = 8; break;
-    case SQL_C_UTINYINT: case SQL_C_STINYINT: case SQL_C_TINYINT: *(char *)v = iv, len = 1; break;
+    case SQL_C_SLONG: *(int *)v = iv; break;
+    case SQL_C_SSHORT: *(short *)v = iv, len = 2; break;
     case SQL_C_BIT: *(char *)v = dv != 0, len = 1; break;
     case SQL_C_DOUBLE: *(double *)v = dv, len = 8; break;
-    case SQL_C_FLOAT: *(float *)v = dv; break;
-    case SQL_C_TYPE_TIMESTAMP: case SQL_C_TIMESTAMP: case SQL_C_TYPE_DATE: case SQL_C_DATE:
+    case SQL_C_TYPE_TIMESTAMP:
     {
         SQL_TIMESTAMP_STRUCT ts = {0};
         int y = 0, mo = 0, d = 0, h = 0, mi = 0, se = 0;
@@ -876,7 +767,7 @@ SQLRETURN SQL_API SQLGetData(SQLHSTMT hh, SQLUSMALLINT col, SQLSMALLINT ct, SQLP
         ts.year = y, ts.month = mo, ts.day = d, ts.hour = h, ts.minute = mi, ts.second = se;
         ts.fraction = atoi(fr);
         for (size_t i = strlen(fr); i < 9; i++) ts.fraction *= 10;
-        len = ct == SQL_C_TYPE_DATE || ct == SQL_C_DATE ? 6 : 16;
+        len = 16;
         memcpy(v, &ts, len);
         break;
     }
@@ -891,21 +782,9 @@ SQLRETURN SQL_API SQLMoreResults(SQLHSTMT h)
     return SQL_NO_DATA;
 }
 
-SQLRETURN SQL_API SQLCloseCursor(SQLHSTMT h)
-{
-    rs_free(&((H *)h)->rs);
-    return SQL_SUCCESS;
-}
-
 SQLRETURN SQL_API SQLFreeStmt(SQLHSTMT h, SQLUSMALLINT o)
 {
-    if (o == SQL_DROP) return SQLFreeHandle(SQL_HANDLE_STMT, h);
     if (o == SQL_CLOSE) rs_free(&((H *)h)->rs);
-    return SQL_SUCCESS;
-}
-
-SQLRETURN SQL_API SQLCancel(SQLHSTMT h)
-{
     return SQL_SUCCESS;
 }
 
@@ -915,27 +794,9 @@ SQLRETURN SQL_API SQLGetDiagRecW(SQLSMALLINT t, SQLHANDLE hh, SQLSMALLINT rec, S
     H *h = hh;
     long n;
     if (!h || rec != 1 || !h->st[0]) return SQL_NO_DATA;
-    if (st) put(st, 12, h->st, 1, &n);
+    if (st) put(st, 12, h->st, &n);
     if (nat) *nat = 0;
-    SQLRETURN rc = put(msg, cap * 2, h->msg, 1, &n);
+    SQLRETURN rc = put(msg, cap * 2, h->msg, &n);
     if (len) *len = n / 2;
-    return rc;
-}
-
-SQLRETURN SQL_API SQLGetDiagFieldW(SQLSMALLINT t, SQLHANDLE hh, SQLSMALLINT rec, SQLSMALLINT f, SQLPOINTER v,
-                                   SQLSMALLINT cap, SQLSMALLINT *len)
-{
-    H *h = hh;
-    long n;
-    SQLRETURN rc = SQL_SUCCESS;
-    if (f == SQL_DIAG_NUMBER) *(SQLINTEGER *)v = h->st[0] != 0;
-    else if (rec != 1 || !h->st[0]) return SQL_NO_DATA;
-    else if (f == SQL_DIAG_SQLSTATE || f == SQL_DIAG_MESSAGE_TEXT)
-    {
-        rc = put(v, cap, f == SQL_DIAG_SQLSTATE ? h->st : h->msg, 1, &n);
-        if (len) *len = n;
-    }
-    else if (f == SQL_DIAG_NATIVE) *(SQLINTEGER *)v = 0;
-    else return SQL_ERROR;
     return rc;
 }

@@ -32,15 +32,14 @@ namespace Fenbeno.Connectors.SelriTo
 
         /// <summary>
         /// Runs the auth call when it has not run in the current context, then stores about
-        /// numOfDocs more records of the table. Returns true once its source is exhausted; an
-        /// unknown table has nothing to fetch.
+        /// numOfDocs more records of the table; an unknown table has nothing to fetch.
         /// </summary>
-        public async Task<bool> FetchActionData(string table, int numOfDocs, CancellationToken? cancellation)
+        public async Task FetchActionData(string table, int numOfDocs, CancellationToken? cancellation)
         {
             var actionConfig = config.RestConfig.Tables?.FirstOrDefault(t => string.Equals(t.Name, table, StringComparison.OrdinalIgnoreCase));
             if (actionConfig == null)
             {
-                return true;
+                return;
             }
             var auth = config.RestConfig.Credentials?.Auth;
             if (auth != null && authenticatedContext != RestExecutionContext.Current)
@@ -53,7 +52,7 @@ namespace Fenbeno.Connectors.SelriTo
                 handler = new RestRequestHandler(actionConfig, false) { OnNewDocument = Helper.InsertOneAsync };
                 handlers[actionConfig.Name] = handler;
             }
-            return handler.IsClosed || await handler.ExecuteActionAsync(numOfDocs, cancellation ?? CancellationToken.None);
+            await handler.ExecuteActionAsync(numOfDocs, cancellation ?? CancellationToken.None);
         }
 
         /// <summary>

@@ -34,15 +34,19 @@ namespace Fenbeno.Connectors.SelriTo.Tests
             adapter.CleanAll();
             var store = TestEnvironment.Store;
 
-            Assert.False(await adapter.FetchActionData("Users", 2, null));
-            Assert.True(await adapter.FetchActionData("Users", 5, null));
+            await adapter.FetchActionData("Users", 2, null);
+            Assert.False(adapter.IsExhausted("Users"));
+            await adapter.FetchActionData("Users", 5, null);
+            Assert.True(adapter.IsExhausted("Users"));
             Assert.Equal(7, store.Count("Users"));
-            Assert.True(await adapter.FetchActionData("Users", 5, null));
+            await adapter.FetchActionData("Users", 5, null);
+            Assert.True(adapter.IsExhausted("Users"));
             Assert.Equal(7, store.Count("Users"));
 
             adapter.CleanTable("Users");
             Assert.Empty(Collections());
-            Assert.False(await adapter.FetchActionData("Users", 2, null));
+            await adapter.FetchActionData("Users", 2, null);
+            Assert.False(adapter.IsExhausted("Users"));
             Assert.Equal(new[] { 1, 2, 3 }, store.GetCollectionData("Users").ToList().Select(u => u["id"].AsInt32));
 
             adapter.CleanAll();

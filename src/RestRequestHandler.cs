@@ -183,9 +183,9 @@ namespace Fenbeno.Connectors.SelriTo
 
             var resultJToken = BsonDocument.Parse(result);
             Status statusConfig = actionConfig.StatusConfig;
-            // A failure counts only when the status field exists and its string reads as false; a
-            // missing or unparsable field lets the page through.
-            if (!string.IsNullOrWhiteSpace(statusConfig?.Reference) && resultJToken.IndexOfName(statusConfig.Reference) >= 0 && bool.TryParse(resultJToken[statusConfig.Reference].AsString, out bool status) && !status)
+            // A failure counts only when the status field exists and its text, a JSON string or
+            // boolean, reads as false; a missing or unparsable field lets the page through.
+            if (!string.IsNullOrWhiteSpace(statusConfig?.Reference) && resultJToken.IndexOfName(statusConfig.Reference) >= 0 && bool.TryParse(resultJToken[statusConfig.Reference].ToString(), out bool status) && !status)
             {
                 if (ignore)
                 {

@@ -183,7 +183,7 @@ namespace SampleApi
             int offset = byOffset ? Int(q, "offset", 0, 0) : (page - 1) * limit;
             var res = new JObject
             {
-                ["status"] = "true",
+                ["status"] = true,
                 ["data"] = new JArray(rows.Skip(offset).Take(limit))
             };
             if (offset + limit < rows.Count)

@@ -127,7 +127,7 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
         /// </value>
         /// (Used when posting data to the request that is an array)
         [JsonProperty]
-        public IDictionary<string, IList<string>> ArrayPostParameters { get; set; }
+        public virtual IDictionary<string, IList<string>> ArrayPostParameters { get; set; }
 
         /// <summary>
         /// Gets or sets The request format of the post parameters, can be Form encoded or Json (most commonly used)

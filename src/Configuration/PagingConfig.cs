@@ -83,10 +83,10 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
         public virtual string Action { get; set; }
 
         /// <summary>
-        /// Not virtual, unlike the other members, so a proxy type cannot override it.
+        /// Post parameters added or replaced on each page request.
         /// </summary>
         [JsonProperty]
-        public IDictionary<string, string> PostParameters { get; set; }
+        public virtual IDictionary<string, string> PostParameters { get; set; }
 
         /// <summary>
         /// Paging holds only simple values and collections, so the base proxy copy is used as is.

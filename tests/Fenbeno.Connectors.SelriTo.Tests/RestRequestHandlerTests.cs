@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -87,20 +86,28 @@ namespace Fenbeno.Connectors.SelriTo.Tests
         }
     
         [Fact]
-        public async Task PostWithJsonBodyLogsInAndTheTokenReachesATable()
+        public async Task PostWithJsonBodyOrArrayParametersLogsInAndTheTokenReachesATable()
         {
-            var json = JObject.Parse(File.ReadAllText(TestEnvironment.ConfigPath));
-            var auth = (JObject)json["Credentials"]["Auth"];
-            auth.Remove("PostParameters");
-            auth["Body"] = new JObject { ["username"] = "demo", ["password"] = "demo-pass" };
-            var path = Path.GetTempFileName();
-            File.WriteAllText(path, json.ToString());
-            var config = TestEnvironment.NewContext(null, path);
+            var config = TestEnvironment.NewContext(null, TestEnvironment.ConfigWith(json =>
+            {
+                var auth = (JObject)json["Credentials"]["Auth"];
+                auth.Remove("PostParameters");
+                auth["Body"] = new JObject { ["username"] = "demo", ["password"] = "demo-pass" };
+            }));
 
             await TestEnvironment.Login(config);
             var users = await TestEnvironment.Fetch(config.Table("Users"));
 
             Assert.Equal(7, users.Count);
+
+            config = TestEnvironment.NewContext(null, TestEnvironment.ConfigWith(json =>
+            {
+                var auth = (JObject)json["Credentials"]["Auth"];
+                ((JObject)auth["PostParameters"]).Remove("password");
+                auth["ArrayPostParameters"] = new JObject { ["password"] = new JArray("demo-pass") };
+            }));
+            await TestEnvironment.Login(config);
+            Assert.Equal(7, (await TestEnvironment.Fetch(config.Table("Users"))).Count);
         }
     }
 }

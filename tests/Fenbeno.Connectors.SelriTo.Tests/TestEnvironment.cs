@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MongoDB.Bson;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Fenbeno.Connectors.Base;
 using Fenbeno.Connectors.SelriTo.Configuration;
@@ -23,6 +24,18 @@ namespace Fenbeno.Connectors.SelriTo.Tests
         private static readonly MongoStandIn.MongoServer mongo = StartMongo();
 
         public static string ConfigPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
+
+        /// <summary>
+        /// Writes the shipped config, as the given action changes it, to a new temporary file.
+        /// </summary>
+        public static string ConfigWith(Action<JObject> change)
+        {
+            var json = JObject.Parse(File.ReadAllText(ConfigPath));
+            change(json);
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, json.ToString());
+            return path;
+        }
 
         private static SampleApi.ApiServer StartApi()
         {
@@ -56,14 +69,14 @@ namespace Fenbeno.Connectors.SelriTo.Tests
             new ConnectionParameters { Parameters = { { "ParametersJson", json } } };
 
         /// <summary>
-        /// A connector as the host opens it, over the shipped config and its store.
+        /// A connector as the host opens it, over the shipped config, or the given one, and its store.
         /// </summary>
-        public static RestConnector OpenConnector(string json = OAuth2Parameters)
+        public static RestConnector OpenConnector(string json = OAuth2Parameters, string configPath = null)
         {
             GC.KeepAlive(api);
             GC.KeepAlive(mongo);
             OdbcMetaDataResolver.Register();
-            var connector = new RestConnector();
+            var connector = new RestConnector(configPath);
             connector.OpenMetadata(Parameters(json));
             return connector;
         }

@@ -19,8 +19,8 @@ namespace Fenbeno.Connectors.SelriTo.Transform
         }
 
         /// <summary>
-        /// Unlike the type transformer, an intermediate segment that is missing makes GetValue
-        /// throw.
+        /// Like the type transformer, an intermediate segment that is missing ends the path
+        /// quietly.
         /// </summary>
         public BsonDocument RemoveField(List<string> names, BsonDocument token)
         {
@@ -30,18 +30,17 @@ namespace Fenbeno.Connectors.SelriTo.Transform
             }
             else if (names.Count > 1)
             {
-                BsonValue innerToken = token.GetValue(names[0]);
+                BsonValue innerToken = token.GetValue(names[0], BsonNull.Value);
                 switch (innerToken.BsonType)
                 {
                     case BsonType.Document:
                         var innerDoc = RemoveField(names.Skip(1).ToList(), innerToken.AsBsonDocument);
                         token[names[0]] = innerDoc;
                         break;
-                    // Elements that are not documents are dropped from the rebuilt array.
+                    // Elements that are not documents are kept in the rebuilt array as they are.
                     case BsonType.Array:
                         var res = innerToken.AsBsonArray
-                            .Where(elem => elem.BsonType == BsonType.Document)
-                            .Select(elem => RemoveField(names.Skip(1).ToList(), elem.AsBsonDocument));
+                            .Select(elem => elem.BsonType == BsonType.Document ? RemoveField(names.Skip(1).ToList(), elem.AsBsonDocument) : elem);
                         token[names[0]] = new BsonArray(res);
                         break;
                 }

@@ -49,9 +49,8 @@ namespace Fenbeno.Connectors.SelriTo.Transform
             var linkedTableIDField = linkedTableConfig.FieldId;
             if (linkedTableIDField == null)
                 return token;
-            // The BsonDocument indexer throws for a missing field rather than returning null, so a
-            // record without FieldId ends the transform with an exception.
-            var linkedIdValue = token[linkedTableIDField];
+            // A record without FieldId gets null here and passes through unchanged.
+            var linkedIdValue = token.GetValue(linkedTableIDField, null);
             if (linkedIdValue == null)
                 return token;
             var linkedTableUrl = linkedTableConfig.LinkedTablePath;

@@ -75,11 +75,9 @@ namespace Fenbeno.Connectors.SelriTo.Transform
                         token[names[0]] = innerDoc;
                         break;
                     case BsonType.Array:
-                        // Non-document array elements are dropped from the rebuilt array, not
-                        // kept, because the Where filters them out before the array is replaced.
+                        // Non-document array elements are kept in the rebuilt array as they are.
                         var res = innerToken.AsBsonArray
-                            .Where(elem => elem.BsonType == BsonType.Document)
-                            .Select(elem => TransformField(names.Skip(1).ToList(), targetType, elem.AsBsonDocument));
+                            .Select(elem => elem.BsonType == BsonType.Document ? TransformField(names.Skip(1).ToList(), targetType, elem.AsBsonDocument) : elem);
                         token[names[0]] = new BsonArray(res);
                         break;
                 }

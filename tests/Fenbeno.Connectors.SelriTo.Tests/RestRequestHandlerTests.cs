@@ -39,6 +39,26 @@ namespace Fenbeno.Connectors.SelriTo.Tests
         }
 
         [Fact]
+        public async Task TransformationsPassOverFieldsThatRecordsLackOrHoldInScalarArrays()
+        {
+            var config = TestEnvironment.NewContext(null, TestEnvironment.ConfigWith(json =>
+            {
+                var transformation = json["Tables"][0]["Transformation"];
+                ((JArray)transformation["ExcludeList"]).Add("profile.nickname");
+                ((JArray)transformation["ExcludeList"]).Add("tags.label");
+                ((JArray)transformation["TransformTypes"]).Add(new JObject { ["Name"] = "tags.at", ["Type"] = "DateTime" });
+                ((JArray)transformation["LinkedTables"]).Add(new JObject { ["Name"] = "teams", ["FieldId"] = "team_id", ["LinkedTablePath"] = "teams/{team_id}", ["LinkedTableDataPath"] = "teams" });
+            }));
+            await TestEnvironment.Login(config);
+
+            var users = await TestEnvironment.Fetch(config.Table("Users"));
+
+            Assert.Equal(7, users.Count);
+            Assert.Equal(new[] { "id", "name", "email", "created", "tags", "city", "roles" }, users[0].Names);
+            Assert.Equal(new[] { "a", "b" }, users[0]["tags"].AsBsonArray.Select(t => t.AsString));
+        }
+
+        [Fact]
         public async Task KeepUrlPagingByStepExpressionKeepsIncludedFields()
         {
             var config = TestEnvironment.NewContext();

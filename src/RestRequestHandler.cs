@@ -177,7 +177,7 @@ namespace Fenbeno.Connectors.SelriTo
             if (result[0] == '[' && result[result.Length - 1] == ']')
             {
                 // Any array is then reached under the "results" name, so DataPath must name it for
-                // the data to be found.
+                // the data to be found, unless paging is set and DataPath is empty.
                 result = $"{{\"results\" : {result} }}";
             }
 
@@ -214,7 +214,8 @@ namespace Fenbeno.Connectors.SelriTo
                 isClosed = true;
                 return false;
             }
-            // Added after the null check, so an empty data path leaves no results in the context.
+            // Added after the null check, so a data path that finds nothing leaves no results in the
+            // context.
             RestExecutionContext.Current?.AddCurrentResultsToContext(actionConfig.ConfigPath, data);
             current = data;
             if (actionConfig.PagingConfig == null)
@@ -229,19 +230,19 @@ namespace Fenbeno.Connectors.SelriTo
 
         /// <summary>
         /// Picks the records out of a parsed body by DataPath; an empty DataPath is accepted only
-        /// for an array.
+        /// for a top-level array, which NextAsync wrapped under "results".
         /// </summary>
         private static BsonValue GetData(ActionConfig actionConfig, BsonDocument resultJToken)
         {
             if (string.IsNullOrEmpty(actionConfig.DataPath))
             {
-                if (!(resultJToken as BsonValue).IsBsonArray)
+                if (!resultJToken.GetValue("results", BsonNull.Value).IsBsonArray)
                 {
                     string message = $"Action {actionConfig.Name}: Wrong data returned.Only json array is suported when DataPath has value. DataPath = {actionConfig.DataPath}";
                     logger.Warn(message);
                     throw new NotSupportedException(message);
                 }
-                return resultJToken;
+                return resultJToken["results"];
             }
             if (resultJToken.BsonType == BsonType.Document)
             {

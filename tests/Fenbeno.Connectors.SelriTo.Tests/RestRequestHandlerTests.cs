@@ -85,14 +85,23 @@ namespace Fenbeno.Connectors.SelriTo.Tests
         }
 
         [Fact]
-        public async Task DataPathPicksTheRecordsOfATopLevelArray()
+        public async Task DataPathOrPagingWithoutItPicksTheRecordsOfATopLevelArray()
         {
-            var config = TestEnvironment.NewContext(new Dictionary<string, object> { { "AccessToken", "sample-access-token" } });
+            var token = new Dictionary<string, object> { { "AccessToken", "sample-access-token" } };
+            var config = TestEnvironment.NewContext(token);
 
             var products = await TestEnvironment.Fetch(config.Table("Products"));
 
             Assert.Equal(4, products.Count);
             Assert.Equal("S1", products[0]["sku"].AsString);
+
+            config = TestEnvironment.NewContext(token, TestEnvironment.ConfigWith(json =>
+            {
+                var table = (JObject)json["Tables"][3];
+                table.Remove("DataPath");
+                table["PagingConfig"] = new JObject();
+            }));
+            Assert.Equal(new[] { "S1", "S2", "S3", "S4" }, (await TestEnvironment.Fetch(config.Table("Products"))).Select(p => p["sku"].AsString));
         }
 
         [Fact]

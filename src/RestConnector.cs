@@ -477,7 +477,7 @@ namespace Fenbeno.Connectors.SelriTo
 					accumulativeParamValue = string.IsNullOrEmpty(accumulativeSettings.DateTimeFormat)
 						? date.ToString(System.Globalization.CultureInfo.InvariantCulture)
 						: accumulativeSettings.DateTimeFormat.Equals("UNIX", StringComparison.OrdinalIgnoreCase)
-							? ((int)date.Subtract(new DateTime(1970, 1, 1).ToUniversalTime()).TotalSeconds).ToString()
+							? ((int)date.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds).ToString()
 							: date.ToString(accumulativeSettings.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
 					break;
 			}

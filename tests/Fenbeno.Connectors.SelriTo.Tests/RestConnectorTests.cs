@@ -122,6 +122,28 @@ namespace Fenbeno.Connectors.SelriTo.Tests
                 query.WhereColumn = new WhereColumn { ColumnName = "created", Operator = ComparisonOperator.Greater };
                 Assert.Contains("is not part of a query", Assert.ThrowsAny<Exception>(() => connector.OpenQuery(parameters, query)).Message);
             }
+
+            var unix = TestEnvironment.ConfigWith(json => json["Tables"][0]["AccumulativeSettings"]["DateTimeFormat"] = "UNIX");
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Oslo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using (var connector = TestEnvironment.OpenConnector(TestEnvironment.OAuth2Parameters, unix))
+                {
+                    var query = QueryOf("id", "created");
+                    query.Table = "Users";
+                    query.Columns[1].DbType = SqlDbType.DateTime;
+                    query.WhereColumn = new WhereColumn { ColumnName = "created", Operator = ComparisonOperator.Greater, ExpectedValueTimeStamp = new DateTime(1970, 1, 1, 0, 0, 4) };
+                    connector.OpenQuery(TestEnvironment.Parameters(TestEnvironment.OAuth2Parameters), query);
+                    Assert.Equal(new[] { 5, 6, 7 }, ReadAll(connector).Select(r => Convert.ToInt32(r[0])));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace Fenbeno.Connectors.SelriTo.Transform
                 // Example: "2020-01-02T03:04:05Z" parses to 03:04:05 UTC, while a value with
                 // fractional seconds or an offset like "+01:00" fails and is left unchanged.
                 if (DateTime.TryParseExact(token.AsString, "yyyy-MM-ddTHH:mm:ssZ",
-                    null, DateTimeStyles.AssumeUniversal, out date))
+                    CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out date))
                 {
                     bsonValue = date;
                     return true;

@@ -24,11 +24,17 @@ namespace Fenbeno.Connectors.SelriTo
         {
             var filter = new BsonDocument { { "name", collectionName } };
             // Lists collections filtered by name and creates the collection when none match, so
-            // every call below costs an extra round trip. Two callers racing here may both try to
-            // create it.
+            // every call below costs an extra round trip. When two callers race here, the one
+            // whose create finds the collection already made goes on with it.
             if (!Database.ListCollections(new ListCollectionsOptions { Filter = filter }).Any())
             {
-                Database.CreateCollection(collectionName);
+                try
+                {
+                    Database.CreateCollection(collectionName);
+                }
+                catch (MongoCommandException e) when (e.CodeName == "NamespaceExists")
+                {
+                }
             }
 
             return Database.GetCollection<BsonDocument>(collectionName);

@@ -2,10 +2,8 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
 {
     using System;
     using System.Collections.Generic;
-    using System.Security.Permissions;
     using System.Text.RegularExpressions;
     using Castle.DynamicProxy;
-    using log4net;
 
     /// <summary>
     /// Interceptor implementation to intercept get_ requests for field typed string.
@@ -82,30 +80,29 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
             result = null;
             // An expression is "[@section]", "[@section.action.path]", "[@section.action" followed
             // by one character and "@.path" or "@~path]", or "[@section +n]" / "[@section -n]".
-            Match reg = Regex.Match(str,
-                @"\[@(?<section>\w+)(\.(?<action>\w+)((?<propertyPath>(\.\w+(\.\w+)*))|(?<execParams>.@((~\w+(\.\w+)*)|(\.\w+(\.\w+)*))))|\s*(?<num>(([+]|[-])\s*\d+\s*)))?\]",
+            Match match = Regex.Match(str, RegExConstants.RegexPattern,
                 RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase |
                 RegexOptions.IgnorePatternWhitespace);
-            if (!reg.Success)
+            if (!match.Success)
                 return false;
             var pos = 0;
             result = string.Empty;
             do
             {
-                var path = reg.Groups["execParams"]?.Value;
+                var path = match.Groups[RegExConstants.ExecParams]?.Value;
                 var isExec = !string.IsNullOrWhiteSpace(path);
                 // An expression without an action is marked as resolved from memory.
-                var isInMemory = string.IsNullOrWhiteSpace(reg.Groups["action"]?.Value);
+                var isInMemory = string.IsNullOrWhiteSpace(match.Groups[RegExConstants.ActionName]?.Value);
                 MatchDetail current = new MatchDetail
                 {
                     Value = str,
-                    Start = reg.Index,
-                    Length = reg.Length,
-                    Section = reg.Groups["section"]?.Value,
-                    Action = reg.Groups["action"]?.Value,
-                    Path = isExec ? path: reg.Groups["propertyPath"]?.Value,
-                    Expression = reg.Value,
-                    Numbers = reg.Groups["num"]?.Value,
+                    Start = match.Index,
+                    Length = match.Length,
+                    Section = match.Groups[RegExConstants.Section]?.Value,
+                    Action = match.Groups[RegExConstants.ActionName]?.Value,
+                    Path = isExec ? path: match.Groups[RegExConstants.PropertyPath]?.Value,
+                    Expression = match.Value,
+                    Numbers = match.Groups[RegExConstants.Numbers]?.Value,
                     IsExecutable = isExec,
                     IsInMemory = isInMemory
                 };
@@ -113,11 +110,10 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
                 // expressions in one string are all replaced.
                 result = result + str.Substring(pos, current.Start - pos);
                 // Throws if no execution context is current while a string holds an expression.
-                var currResult = RestExecutionContext.Current.GetResult(current, invocationTarget);
-                result += currResult;
+                result += RestExecutionContext.Current.GetResult(current, invocationTarget);
                 pos = (current.Start + current.Expression.Length);
-                reg = reg.NextMatch();
-            } while (reg.Success);
+                match = match.NextMatch();
+            } while (match.Success);
             // Appends any literal text after the last expression.
             if (pos < str.Length)
             {

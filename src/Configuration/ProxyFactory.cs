@@ -33,15 +33,14 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
 
         private static ProxyGenerator CreateProxyGenerator()
         {
-            ProxyFactory proxyFactory = new ProxyFactory();
-            return proxyFactory.BuildProxyGenerator();
+            return new ProxyFactory().BuildProxyGenerator();
         }
 
         private ProxyGenerator BuildProxyGenerator()
         {
             this.LoadAssemblyIntoCache();
             ProxyGenerator gen = new ProxyGenerator(new DefaultProxyBuilder(this.scope));
-            CreateAddDomainUnloadHook();
+            CreateAppDomainUnloadHook();
             return gen;
         }
 
@@ -51,11 +50,11 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
         /// </summary>
         private void LoadAssemblyIntoCache()
         {
-            //try to load dynamic assmbly.
-            String dynamicDirectoy = AppDomain.CurrentDomain.DynamicDirectory;
-            if (!Directory.Exists(dynamicDirectoy))
+            //try to load dynamic assembly.
+            String dynamicDirectory = AppDomain.CurrentDomain.DynamicDirectory;
+            if (!Directory.Exists(dynamicDirectory))
                 return;
-            string modulePath = Path.Combine(dynamicDirectoy, weakModulePath);
+            string modulePath = Path.Combine(dynamicDirectory, weakModulePath);
             if (!File.Exists(modulePath))
                 return;
             Assembly cachedAssembly = Assembly.LoadFrom(modulePath);
@@ -65,21 +64,21 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
             }
         }
 
-        private void CreateAddDomainUnloadHook()
+        private void CreateAppDomainUnloadHook()
         {
             // Saves the generated module when the domain unloads; a failure is logged as a warning
             // and does not stop the unload.
             AppDomain.CurrentDomain.DomainUnload += (sender, eventArgs) =>
             {
-                 string staticDirectory = AppDomain.CurrentDomain.DynamicDirectory;
+                 string dynamicDirectory = AppDomain.CurrentDomain.DynamicDirectory;
                 // Without a dynamic directory there is nowhere to save, so nothing is written.
-                if (staticDirectory == null)
+                if (dynamicDirectory == null)
                     return;
                 try
                 {
-                    if (!Directory.Exists(staticDirectory))
+                    if (!Directory.Exists(dynamicDirectory))
                     {
-                        Directory.CreateDirectory(staticDirectory);
+                        Directory.CreateDirectory(dynamicDirectory);
                     }
                     // Do not save type file as it is generated again.
                     this.scope.SaveAssembly(strongNamed: false);
@@ -96,7 +95,7 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
         /// Only property getters returning string, or types passing the IsSubClass test for string
         /// maps or lists, are intercepted; every other member calls the target directly.
         /// </summary>
-        private static bool OnlySomeProps(MethodInfo methodInfo)
+        private static bool IsInterceptedGetter(MethodInfo methodInfo)
         {
             return methodInfo.IsSpecialName &&
                    methodInfo.Name.StartsWith("get_", StringComparison.Ordinal) &&
@@ -120,7 +119,7 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
         {
             public IInterceptor[] SelectInterceptors(Type type, MethodInfo method, IInterceptor[] interceptors)
             {
-                if (OnlySomeProps(method))
+                if (IsInterceptedGetter(method))
                     return interceptors;
                 return new IInterceptor[0];
             }

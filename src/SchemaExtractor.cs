@@ -40,22 +40,22 @@ namespace Fenbeno.Connectors.SelriTo
             int tablesCount = tables.Count;
             for (int i = 0; i < tablesCount; i++)
             {
-                var parentTable = tables[i];
+                var childTable = tables[i];
                 // Only a prefix before the first underscore counts, and a leading underscore
                 // (index 0) is skipped. "Orders_Lines" looks up a table named "Orders".
-                var indexOfBraket = parentTable.TableName.IndexOf("_", StringComparison.Ordinal);
-                if (indexOfBraket>0)
+                var indexOfUnderscore = childTable.TableName.IndexOf("_", StringComparison.Ordinal);
+                if (indexOfUnderscore>0)
                 {
-                    var str = parentTable.TableName.Substring(0, indexOfBraket);
-                    var tableSchema = tables.FirstOrDefault(t => t.TableName.Equals(str, StringComparison.OrdinalIgnoreCase));
-                    if (tableSchema != null)
+                    var parentName = childTable.TableName.Substring(0, indexOfUnderscore);
+                    var parentTable = tables.FirstOrDefault(t => t.TableName.Equals(parentName, StringComparison.OrdinalIgnoreCase));
+                    if (parentTable != null)
                     {
                         // The child table takes the parent's schema name, or the parent's table
                         // name when that schema is blank. Later entries may read schema names
                         // already changed by earlier passes.
-                        parentTable.SchemaName = string.IsNullOrWhiteSpace(tableSchema.SchemaName)
-                            ? tableSchema.TableName
-                            : tableSchema.SchemaName;
+                        childTable.SchemaName = string.IsNullOrWhiteSpace(parentTable.SchemaName)
+                            ? parentTable.TableName
+                            : parentTable.SchemaName;
                     }
                 }
             }
@@ -66,7 +66,7 @@ namespace Fenbeno.Connectors.SelriTo
         {
             if (string.IsNullOrWhiteSpace(tableName))
             {
-                throw new ArgumentException(string.Format("'{0}' cannot be empty.", "tableName"), "tableName");
+                throw new ArgumentException(string.Format("'{0}' cannot be empty.", nameof(tableName)), nameof(tableName));
             }
             // The schema list is fetched in full on every call, then matched ignoring case; an
             // unknown name gives null.

@@ -113,11 +113,9 @@ namespace Fenbeno.Connectors.SelriTo
                 }
                 // Anything other than a document or null is treated as an array, and each element
                 // must be a document.
-                var valueJson = current.AsBsonArray;
-
-                foreach (var jsonValue in valueJson)
+                foreach (var value in current.AsBsonArray)
                 {
-                    var doc = await transformer.Transform(jsonValue.AsBsonDocument);
+                    var doc = await transformer.Transform(value.AsBsonDocument);
                     ++docCount;
                     if (OnNewDocument != null)
                     {
@@ -181,33 +179,33 @@ namespace Fenbeno.Connectors.SelriTo
                 result = $"{{\"results\" : {result} }}";
             }
 
-            var resultJToken = BsonDocument.Parse(result);
+            var resultDocument = BsonDocument.Parse(result);
             Status statusConfig = actionConfig.StatusConfig;
             // A failure counts only when the status field exists and its text, a JSON string or
             // boolean, reads as false; a missing or unparsable field lets the page through.
-            if (!string.IsNullOrWhiteSpace(statusConfig?.Reference) && resultJToken.IndexOfName(statusConfig.Reference) >= 0 && bool.TryParse(resultJToken[statusConfig.Reference].ToString(), out bool status) && !status)
+            if (!string.IsNullOrWhiteSpace(statusConfig?.Reference) && resultDocument.IndexOfName(statusConfig.Reference) >= 0 && bool.TryParse(resultDocument[statusConfig.Reference].ToString(), out bool status) && !status)
             {
                 if (ignore)
                 {
                     current = BsonValue.Create(null);
                     return false;
                 }
-                if (!string.IsNullOrWhiteSpace(statusConfig.Errors) && resultJToken.IndexOfName(statusConfig.Errors) >= 0)
+                if (!string.IsNullOrWhiteSpace(statusConfig.Errors) && resultDocument.IndexOfName(statusConfig.Errors) >= 0)
                 {
-                    throw new Exception(resultJToken[statusConfig.Errors].ToString());
+                    throw new Exception(resultDocument[statusConfig.Errors].ToString());
                 }
                 throw new Exception($"Failed to execute call for {actionConfig.Name}.");
             }
-            RestExecutionContext.Current?.AddContentToContext(actionConfig.ConfigPath, resultJToken);
+            RestExecutionContext.Current?.AddContentToContext(actionConfig.ConfigPath, resultDocument);
             // Without DataPath or paging, the whole body is the result and no more pages are
             // requested.
             if (string.IsNullOrEmpty(actionConfig.DataPath) && actionConfig.PagingConfig == null)
             {
-                RestExecutionContext.Current?.AddCurrentResultsToContext(actionConfig.ConfigPath, resultJToken);
-                current = (resultJToken as BsonValue).AsBsonValue;
+                RestExecutionContext.Current?.AddCurrentResultsToContext(actionConfig.ConfigPath, resultDocument);
+                current = resultDocument;
                 return false;
             }
-            var data = GetData(actionConfig, resultJToken);
+            var data = GetData(actionConfig, resultDocument);
             if (data == null || data.IsBsonNull)
             {
                 current = null;
@@ -224,7 +222,7 @@ namespace Fenbeno.Connectors.SelriTo
                 return false;
             }
             // True from GetNext means another page is expected, so the handler stays open.
-            isClosed = !GetNext(resultJToken);
+            isClosed = !GetNext(resultDocument);
             return !isClosed;
         }
 
@@ -232,21 +230,21 @@ namespace Fenbeno.Connectors.SelriTo
         /// Picks the records out of a parsed body by DataPath; an empty DataPath is accepted only
         /// for a top-level array, which NextAsync wrapped under "results".
         /// </summary>
-        private static BsonValue GetData(ActionConfig actionConfig, BsonDocument resultJToken)
+        private static BsonValue GetData(ActionConfig actionConfig, BsonDocument resultDocument)
         {
             if (string.IsNullOrEmpty(actionConfig.DataPath))
             {
-                if (!resultJToken.GetValue("results", BsonNull.Value).IsBsonArray)
+                if (!resultDocument.GetValue("results", BsonNull.Value).IsBsonArray)
                 {
                     string message = $"Action {actionConfig.Name}: Wrong data returned.Only json array is suported when DataPath has value. DataPath = {actionConfig.DataPath}";
                     logger.Warn(message);
                     throw new NotSupportedException(message);
                 }
-                return resultJToken["results"];
+                return resultDocument["results"];
             }
-            if (resultJToken.BsonType == BsonType.Document)
+            if (resultDocument.BsonType == BsonType.Document)
             {
-                return GetJsonValueByPath(actionConfig.DataPath, resultJToken);
+                return GetJsonValueByPath(actionConfig.DataPath, resultDocument);
             }
             else
             {
@@ -261,16 +259,16 @@ namespace Fenbeno.Connectors.SelriTo
         /// KeepUrl repeats the configured request with the paging settings added. Returns false
         /// when no further page is known.
         /// </summary>
-        private bool GetNext(BsonDocument resultJToken)
+        private bool GetNext(BsonDocument resultDocument)
         {
             string nextPageUrl = actionConfig.PagingConfig.NextPageUrl;
             if (!string.IsNullOrWhiteSpace(nextPageUrl))
             {
-                if (resultJToken.BsonType != BsonType.Document)
+                if (resultDocument.BsonType != BsonType.Document)
                 {
                     throw new NotSupportedException();
                 }
-                var nextUrl = GetJsonValueByPath(nextPageUrl, resultJToken);
+                var nextUrl = GetJsonValueByPath(nextPageUrl, resultDocument);
                 nextUri = nextUrl == null || nextUrl.BsonType == BsonType.Null? null : nextUrl.AsString;
                 // Reads nextUri when it runs rather than when it is built, so it always uses the
                 // latest value.
@@ -349,9 +347,9 @@ namespace Fenbeno.Connectors.SelriTo
                         var uri = client.BuildUri(request).AbsoluteUri;
                         logger.Debug($"executing request: {uri}");
                     }
-                    var cancellationToken = new CancellationTokenSource();
+                    var cancellationTokenSource = new CancellationTokenSource();
 
-                    return client.ExecuteTaskAsync(request, cancellationToken.Token);
+                    return client.ExecuteTaskAsync(request, cancellationTokenSource.Token);
                 };
                 logger.Debug($"GetNext: nextToken={nextToken}, proceed= true");
                 return true;
@@ -385,8 +383,8 @@ namespace Fenbeno.Connectors.SelriTo
                     var addrs = client.BuildUri(request).AbsoluteUri;
                     logger.Debug($"executing request: {addrs}");
                 }
-                var cancellationToken = new CancellationTokenSource();
-                return await client.ExecuteTaskAsync(request, cancellationToken.Token);
+                var cancellationTokenSource = new CancellationTokenSource();
+                return await client.ExecuteTaskAsync(request, cancellationTokenSource.Token);
             };
         }
 
@@ -416,8 +414,8 @@ namespace Fenbeno.Connectors.SelriTo
                 logger.Debug($"executing request: {uri}");
             }
 
-            var cancellationToken = new CancellationTokenSource();
-            return await client.ExecuteTaskAsync(request, cancellationToken.Token);
+            var cancellationTokenSource = new CancellationTokenSource();
+            return await client.ExecuteTaskAsync(request, cancellationTokenSource.Token);
         }
 
         private RestRequest BuildRequest(RestClient client)
@@ -453,10 +451,10 @@ namespace Fenbeno.Connectors.SelriTo
         /// path leaves documents or a name is missing, and the root itself when the path has no
         /// segments.
         /// </summary>
-        private static BsonValue GetJsonValueByPath(string jsonPath, BsonDocument jtoken)
+        private static BsonValue GetJsonValueByPath(string jsonPath, BsonDocument document)
         {
             var segments = jsonPath.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-            var current = jtoken as BsonValue;
+            BsonValue current = document;
             foreach (var segment in segments)
             {
                 if (current.BsonType != BsonType.Document)

@@ -5,7 +5,6 @@
 using MongoDB.Bson;
 using System.Web;
 using MongoDB.Bson.Serialization;
-using Newtonsoft.Json;
 
 namespace Fenbeno.Connectors.SelriTo.Transform
 {

@@ -4,7 +4,6 @@
  */
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
-using Newtonsoft.Json;
 
 namespace Fenbeno.Connectors.SelriTo.Transform
 {

@@ -12,20 +12,20 @@ namespace Fenbeno.Connectors.SelriTo.Transform
 {
     public class ContainerTransformer: ITransformer
     {
-        private readonly IList<ITransformer> list = new List<ITransformer>();
+        private readonly IList<ITransformer> transformers = new List<ITransformer>();
 
         public ContainerTransformer()
         {
-            list.Add(new DefaultTransformer());
+            transformers.Add(new DefaultTransformer());
         }
 
         public async Task<BsonDocument> Transform(BsonDocument token)
         {
             var res = token;
 
-            foreach (var tranformers in list)
+            foreach (var transformer in transformers)
             {
-                res = await tranformers.Transform(res);
+                res = await transformer.Transform(res);
             }
 
             return res;
@@ -33,7 +33,7 @@ namespace Fenbeno.Connectors.SelriTo.Transform
 
         public void AddTransformer(ITransformer transformer)
         {
-            list.Add(transformer);
+            transformers.Add(transformer);
         }
     }
 }

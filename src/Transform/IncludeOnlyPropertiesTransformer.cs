@@ -29,11 +29,10 @@ namespace Fenbeno.Connectors.SelriTo.Transform
             {
                 return Task.FromResult(token);
             }
-            var origin = token.AsBsonDocument;
             // Removing from a clone while enumerating the original avoids changing the collection
             // being iterated.
-            BsonDocument filtered = origin.Clone().AsBsonDocument;
-            foreach (var name in origin.Names)
+            BsonDocument filtered = token.Clone().AsBsonDocument;
+            foreach (var name in token.Names)
             {
                 // Matching is on top-level names only, so a dotted entry such as "a.b" keeps
                 // nothing.

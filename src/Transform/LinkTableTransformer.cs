@@ -35,13 +35,13 @@ namespace Fenbeno.Connectors.SelriTo.Transform
             RestExecutionContext.Current?.AddCurrentDocToContext(baseActionConfig.ConfigPath, token);
 
             var newTableName = linkedTableConfig.Name; // name of linked table
-            var htmlEncodedRef = linkedTableConfig.LinkedTableReference;
+            var linkedTableReference = linkedTableConfig.LinkedTableReference;
             // An inline reference takes precedence: it is parsed as a BSON array and no request is
             // made.
-            if (!String.IsNullOrWhiteSpace(htmlEncodedRef))
+            if (!String.IsNullOrWhiteSpace(linkedTableReference))
             {
                 log.Debug($"Linked table: parent table {baseActionConfig.Name} , child table : {linkedTableConfig.Name}, applying referenced table .");
-                BsonArray arr = BsonSerializer.Deserialize<BsonArray>(htmlEncodedRef);
+                BsonArray arr = BsonSerializer.Deserialize<BsonArray>(linkedTableReference);
                 token[newTableName] = arr;
                 log.Debug($"Linked table: parent table {baseActionConfig.Name} , child table : {linkedTableConfig.Name} succeeded .");
                 return token;
@@ -62,11 +62,11 @@ namespace Fenbeno.Connectors.SelriTo.Transform
                 await new RestRequestHandler(LinkedTableConfig(baseActionConfig, linkedTableUrlActual, newTableName, dataPath), true)
                 {
                     // Because we test the data path, this one always works (save location is the same as data path)
-                    OnNewData = (name, jtoken) => {
+                    OnNewData = (name, data) => {
                         // Each non-null result overwrites the same field, so only the last one
                         // delivered remains.
-                        if (jtoken != null)
-                            token[newTableName] = jtoken;
+                        if (data != null)
+                            token[newTableName] = data;
                         return Task.FromResult(0);
                     }
                 }.ExecuteActionAsync(RestExecutionContext.Current?.MaxDocs ?? int.MaxValue, default);

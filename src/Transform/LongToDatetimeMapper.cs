@@ -5,7 +5,6 @@
 using System;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
-using Newtonsoft.Json;
 
 namespace Fenbeno.Connectors.SelriTo.Transform
 {
@@ -13,15 +12,15 @@ namespace Fenbeno.Connectors.SelriTo.Transform
     {
         public bool TryMapToBsonValue(object value, out BsonValue bsonValue)
         {
-            if (value is BsonValue && ((BsonValue)value).BsonType == BsonType.Int64)
+            if (value is BsonValue token && token.BsonType == BsonType.Int64)
             {
-                if (((BsonValue)value).IsBsonNull)
+                if (token.IsBsonNull)
                 {
                     bsonValue = DateTime.MinValue;
                     return true;
                 }
                 // For example, 1000 becomes one second after the epoch.
-                bsonValue = new BsonDateTime(((BsonValue)value).AsInt64);
+                bsonValue = new BsonDateTime(token.AsInt64);
                 return true;
             }
             bsonValue = null;

@@ -29,10 +29,9 @@ namespace Fenbeno.Connectors.SelriTo.Transform
             {
                 return Task.FromResult(token);
             }
-            var origin = token.AsBsonDocument;
             // Parse into csharp structure for ease of navigation 
             // Create parsed temp object as template to not modify
-            BsonDocument temp = origin.Clone().AsBsonDocument;
+            BsonDocument temp = token.Clone().AsBsonDocument;
             foreach (var map in propertyMap)
             {
                 // Allow multi-level paths when accessing json {"prop1": { "prop2": {"value": 0} } }
@@ -40,22 +39,22 @@ namespace Fenbeno.Connectors.SelriTo.Transform
                 var key = path.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries)[0];
                 // The whole top-level key is removed, so mapping "a.b" also drops any sibling
                 // under "a".
-                origin.Remove(key);
+                token.Remove(key);
                 var copyNewProperty = GetJsonValueByPath(path, temp);
                 // A missing source path still creates the target field, set to BSON null.
-                origin[map.Value] = copyNewProperty ?? BsonValue.Create(null); // assign null bson value or the value
+                token[map.Value] = copyNewProperty ?? BsonValue.Create(null); // assign null bson value or the value
             }
-            return Task.FromResult(origin);
+            return Task.FromResult(token);
         }
 
         /// <summary>
         /// Example: "prop1.prop2.value" on {"prop1":{"prop2":{"value":0}}} returns 0; a missing
         /// segment or a non-document step returns BSON null.
         /// </summary>
-        private BsonValue GetJsonValueByPath(string jsonPath, BsonDocument jtoken)
+        private BsonValue GetJsonValueByPath(string jsonPath, BsonDocument document)
         {
             string[] keys = jsonPath.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-            BsonValue result = jtoken;
+            BsonValue result = document;
             foreach (var key in keys)
             {
                 if (result.IsBsonDocument && result.AsBsonDocument.IndexOfName(key) >= 0) // Check if exists as property 

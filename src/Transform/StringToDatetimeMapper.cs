@@ -3,7 +3,6 @@ namespace Fenbeno.Connectors.SelriTo.Transform
     using System;
     using System.Globalization;
     using MongoDB.Bson;
-    using Transform;
  
     /// <summary>
     /// Map string to datetime

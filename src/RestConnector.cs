@@ -83,13 +83,13 @@ namespace Fenbeno.Connectors.SelriTo
 			public int ColumnsCount { get; }
 
 			private readonly int existingColumnsCount;
-			private readonly int[] schemaMapper;
+			private readonly int[] columnMap;
 
 			public SchemaMapper(Query query, DataTable schemaTable)
 			{
 				this.ColumnsCount = schemaTable.Rows.Count;
 				this.existingColumnsCount = query.Columns.Count;
-				this.schemaMapper = new int[ColumnsCount];
+				this.columnMap = new int[ColumnsCount];
 
 				if (ColumnsCount != existingColumnsCount)
 				{
@@ -117,7 +117,7 @@ namespace Fenbeno.Connectors.SelriTo
 					int existingColumnOrdinal;
 					// Real columns the query does not name get -1 and are dropped; each
 					// ColumnOrdinal must be below the real column count to fit the map.
-					schemaMapper[realColumnOrdinal] = existingColumns.TryGetValue(columnName, out existingColumnOrdinal) ? existingColumnOrdinal : -1;
+					columnMap[realColumnOrdinal] = existingColumns.TryGetValue(columnName, out existingColumnOrdinal) ? existingColumnOrdinal : -1;
 				}
 			}
 
@@ -131,7 +131,7 @@ namespace Fenbeno.Connectors.SelriTo
 
 				for (var i = 0; i < ColumnsCount; i++)
 				{
-					var existingColumnOrdinal = this.schemaMapper[i];
+					var existingColumnOrdinal = this.columnMap[i];
 					if (existingColumnOrdinal == -1)
 					{
 						continue;
@@ -220,13 +220,13 @@ namespace Fenbeno.Connectors.SelriTo
 			
 			// Only columns found in both the dynamic store schema and the requested list are
 			// selected.
-			var resultTableType = metadataHelper.DynamicAndPredefinedColumnSchemaIntersection(previewQuery.Table, previewQuery.Columns);
+			var resultColumns = metadataHelper.DynamicAndPredefinedColumnSchemaIntersection(previewQuery.Table, previewQuery.Columns);
 
 			cmd = connection.CreateCommand();
-			cmd.CommandText = BuildPreviewSql(previewQuery.Table, resultTableType, rowCount);
+			cmd.CommandText = BuildPreviewSql(previewQuery.Table, resultColumns, rowCount);
 			log.Info(string.Format("{0}: GetPreviewData:: sql = {1}", tag, cmd.CommandText));
 
-            return new DataReaderWrapper(cmd.ExecuteReader(), previewQuery.Columns, resultTableType);
+            return new DataReaderWrapper(cmd.ExecuteReader(), previewQuery.Columns, resultColumns);
 		}
 
 		public void OpenQuery(ConnectionParameters cp, Query myQuery)
@@ -262,9 +262,9 @@ namespace Fenbeno.Connectors.SelriTo
 				return false;
 			}
 
-			var resultTableType = metadataHelper.DynamicAndPredefinedColumnSchemaIntersection(query.Table, query.Columns);
+			var resultColumns = metadataHelper.DynamicAndPredefinedColumnSchemaIntersection(query.Table, query.Columns);
 
-			sqlExpression = BuildTableSql(query.Table, resultTableType);
+			sqlExpression = BuildTableSql(query.Table, resultColumns);
 
 			log.Info($"{tag}: Reading data from mongodb");
 

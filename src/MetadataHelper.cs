@@ -50,8 +50,7 @@ namespace Fenbeno.Connectors.SelriTo
 
         public bool IsDynamicTable(string tableName)
         {
-            var ts = GetTable(tableName);
-            return ts.IsDynamic;
+            return GetTable(tableName).IsDynamic;
         }
 
         public IList<ColumnSchema> DynamicAndPredefinedColumnSchemaIntersection(string tableName, IList<ColumnSchema> colSchema)

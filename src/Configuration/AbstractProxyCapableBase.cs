@@ -1,7 +1,7 @@
 namespace Fenbeno.Connectors.SelriTo.Configuration
 {
     /// <summary>
-    /// This class is intended to be used a base class for the proxy classes til be used by Castle DynamicProxy
+    /// This class is intended to be used a base class for the proxy classes to be used by Castle DynamicProxy
     /// It will construct and return a proxy instance over any child of this class.
     /// </summary>
     public abstract class AbstractProxyCapableBase<T> where T : class

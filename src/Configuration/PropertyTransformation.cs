@@ -13,7 +13,7 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
         /// <summary>
         /// The SourceName describes the name of the property to be changed.
         /// Transformation will only run if the source name is encountered in the 
-        /// Docuemnt that causes it to enter the output.
+        /// Document that causes it to enter the output.
         /// </summary>
         [JsonProperty(PropertyName = "SourceName", Required = Required.Always)]
         public virtual string Name { get; set; }

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using log4net;
-using System;
 
 namespace Fenbeno.Connectors.SelriTo.Configuration
 {

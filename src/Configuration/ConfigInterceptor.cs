@@ -27,10 +27,10 @@ namespace Fenbeno.Connectors.SelriTo.Configuration
             }
 
             // A string with no expression is returned unchanged.
-            if (value is string)
+            if (value is string text)
             {
                 string currResult;
-                var isMatch = HandleMatch((string) value, invocation.InvocationTarget, out currResult);
+                var isMatch = HandleMatch(text, invocation.InvocationTarget, out currResult);
                 invocation.ReturnValue = isMatch ? currResult : value;
                 return;
             }
